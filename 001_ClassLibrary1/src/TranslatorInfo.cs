@@ -723,8 +723,9 @@ namespace ClassLibrary1
                         try
                         {
                             SerialPort sp = new SerialPort(s);
-                            // Port names without a pure number after "COM" throw and are skipped,
-                            // so they are never probed.
+                            // Port names without a pure number after "COM" throw and are skipped
+                            // here (Mono lists /dev/ttyS0-style paths); when no name gave a
+                            // number, the numbered scan COM1-COM200 below probes instead.
                             int port_number = Convert.ToInt32(s.Replace("COM", ""));
                             allcomports.Add(port_number);
                             sp.Open();
@@ -733,6 +734,10 @@ namespace ClassLibrary1
                         catch(Exception trycatch)
                         {
                         }
+                    }
+                    if (allcomports.Count == 0)
+                    {
+                        return FindTranslator();
                     }
                     for (int i = 0; i < allcomports.Count; ++i)
                     {
