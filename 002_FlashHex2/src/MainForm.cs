@@ -63,7 +63,7 @@ namespace FlashHex2
         private MethodInvoker MethodEnable;
         private MethodInvoker MethodStepManipul;
 
-        private int comport_number;
+        private int comport_number = -1;
         private int is_changecode = 0;
 
         private int serial_dev = 0;    //серийник устройства
@@ -1690,6 +1690,7 @@ namespace FlashHex2
             catch (Exception)
             {
             }
+            httpResponse.Close();
             return pageSource;
         }
 
