@@ -1,0 +1,59 @@
+using System.IO;
+using System.Windows.Forms;
+using Xunit;
+
+namespace FlashHex.Tests
+{
+    // The error paths the jobs rest on.
+    public class ErrorPathTests
+    {
+        [Fact]
+        public void ProgrammerNotGrantedIsRefusedOnEveryTab()
+        {
+            using (Rig rig = new Rig())
+            {
+                rig.Click("button_start");
+                rig.WaitForThread("BaseTimer");
+                Assert.Equal("Программатор деактивирован (прошивка невозможна)", rig.Text("label_info"));
+
+                rig.Get<TabControl>("tabControl1").SelectedIndex = 2;
+                rig.WaitFor(() => rig.Text("label_InfoWR") != "...");
+                Assert.Equal("Программатор деактивирован (прошивка невозможна)\nSERIAL = 4660", rig.Text("label_InfoWR"));
+
+                rig.Get<TabControl>("tabControl1").SelectedIndex = 1;
+                rig.Get<ComboBox>("comboBox_deviceGS").SelectedIndex = 0;
+                rig.Click("button_GetSerialDevice");
+                Assert.Equal(new[] { "У вас нет прав производить данную операцию" }, rig.Messages);
+            }
+        }
+
+        [Fact]
+        public void FlashingStopsOnADeviceWithoutSerialNoProgrammerOrNoFirmware()
+        {
+            using (Rig rig = new Rig(0xFFFFFF))
+            {
+                rig.Server.Grant(Rig.ProgrammerSerial, 1, 0);
+                rig.Click("button_start");
+                rig.WaitForThread("BaseTimer");
+                Assert.Equal("Прошиваемое устройство не готово для записи. Ошибка!", rig.Text("label_info"));
+            }
+            using (Rig rig = new Rig(null))
+            {
+                rig.Click("button_start");
+                rig.WaitForThread("BaseTimer");
+                Assert.Equal("Программатор не найден", rig.Text("label_info"));
+            }
+            using (Rig rig = new Rig(firmware: Directory.CreateDirectory("nofirmware").FullName))
+            {
+                rig.Server.Grant(Rig.ProgrammerSerial, 1, 0);
+                rig.Click("button_start");
+                rig.WaitFor(() => rig.Get<Button>("button_tdsel").Visible);
+                rig.Get<ComboBox>("comboBox_typepl").SelectedIndex = 0;
+                rig.Click("button_tdsel");
+                rig.WaitForThread("BaseTimer");
+                Assert.Equal("Ошибка получения данных. Проверьте подключение к Интернету", rig.Text("label_info"));
+                Assert.False(File.Exists(rig.ImageFile));
+            }
+        }
+    }
+}
