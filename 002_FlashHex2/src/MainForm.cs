@@ -1969,9 +1969,7 @@ namespace FlashHex2
             label_bigstep.Invoke(MethodShowInfo);
             //----------------------------------
             //----------------------------------
-            comboBox_typedev.Invoke(MethodStepManipul);
-            comboBox_typepl.Invoke(MethodStepManipul);
-            button_tdsel.Invoke(MethodStepManipul);
+            label_bigstep.Invoke(MethodStepManipul); //через видимый элемент: у скрытых списков ещё нет окна
 
             //ждём когда пользователь нажмёт кнопку
             while (type_device < 0)
@@ -2043,9 +2041,7 @@ namespace FlashHex2
             bigstep = 3;
             label_bigstep.Invoke(MethodShowInfo);
             //----------------------------------
-            comboBox_typedev.Invoke(MethodStepManipul);
-            comboBox_typepl.Invoke(MethodStepManipul);
-            button_tdsel.Invoke(MethodStepManipul);
+            label_bigstep.Invoke(MethodStepManipul); //через видимый элемент: у скрытых списков ещё нет окна
             int serial_sn = serial_n[0];
             int serial_sn_key = serial_n[1];
             string[] datahex = GetDataFromServer(serial_sn, serial_sn_key, serial_control, type_device, type_pl);

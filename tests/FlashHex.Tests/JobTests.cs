@@ -19,6 +19,7 @@ namespace FlashHex.Tests
                 rig.Server.Grant(Rig.ProgrammerSerial, 3, 0);
                 rig.Click("button_start");
                 rig.WaitFor(() => rig.Get<Button>("button_tdsel").Visible);
+                Assert.False(rig.Get<Button>("button_tdsel").InvokeRequired, "Continue must be a window of the form's thread, or nobody can click it");
                 rig.Click("button_tdsel");
                 Assert.Equal(new[] { "Вы не выбрали тип платы!" }, rig.Messages);
                 rig.Get<ComboBox>("comboBox_typepl").SelectedIndex = 1;
