@@ -2041,7 +2041,9 @@ namespace FlashHex2
             bigstep = 3;
             label_bigstep.Invoke(MethodShowInfo);
             //----------------------------------
-            label_bigstep.Invoke(MethodStepManipul); //через видимый элемент: у скрытых списков ещё нет окна
+            comboBox_typedev.Invoke(MethodStepManipul);
+            comboBox_typepl.Invoke(MethodStepManipul);
+            button_tdsel.Invoke(MethodStepManipul);
             int serial_sn = serial_n[0];
             int serial_sn_key = serial_n[1];
             string[] datahex = GetDataFromServer(serial_sn, serial_sn_key, serial_control, type_device, type_pl);

@@ -27,6 +27,7 @@ namespace FlashHex.Tests
                 rig.WaitForThread("BaseTimer");
 
                 Assert.Equal("Успешно завершено", rig.Text("label_info"));
+                Assert.False(rig.Get<ComboBox>("comboBox_typedev").Visible);
                 Assert.Equal(rig.Get<Panel>("panel_progressbase").Width, rig.Get<Panel>("panel_progress").Width);
                 Assert.Equal("2|0|1", rig.Fetch("work3.php?op=3&s=4660"));
                 string records = rig.Fetch("work.php?sn=0&spk=0&snp=4660&td=1&tpl=1").Split(new[] { "+++" }, StringSplitOptions.None)[1];
