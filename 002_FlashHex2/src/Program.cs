@@ -8,7 +8,6 @@ namespace FlashHex2
         [STAThread]
         static void Main()
         {
-            Application.EnableVisualStyles();
             Application.Run(new MainForm());
         }
     }
