@@ -41,8 +41,11 @@ namespace ClassLibrary1
                 {
                     string[] temptext = strconfig[i].Split(' ');
                     // Each value is the second space-separated word of its line, indexed by line
-                    // number; a line without a space throws and leaves masconfig partly filled.
-                    masconfig[i] = temptext[1];
+                    // number; a line without a space has no value and the next lines are read on.
+                    if (temptext.Length > 1)
+                    {
+                        masconfig[i] = temptext[1];
+                    }
                 }
             }
             catch (Exception e)

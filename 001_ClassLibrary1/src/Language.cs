@@ -26,9 +26,9 @@ namespace ClassLibrary1
                 string[] separat = new string[] { "; " };
                 for (int i = 0; i < strconfig.Length; i++)
                 {
-                    // Lines starting with // are comments; an empty line throws, which sets
-                    // trueload to 0 and drops the remaining lines.
-                    if (!((strconfig[i][0] == '/') && (strconfig[i][1] == '/')))
+                    // Lines starting with // are comments; empty and one-character lines are
+                    // passed over.
+                    if (strconfig[i].Length > 1 && !((strconfig[i][0] == '/') && (strconfig[i][1] == '/')))
                     {
                         string[] temptextlang = strconfig[i].Split(separat, StringSplitOptions.RemoveEmptyEntries);
                         // Each entry is "key; text", with <br> turned into a line break; a

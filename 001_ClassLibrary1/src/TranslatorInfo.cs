@@ -117,16 +117,12 @@ namespace ClassLibrary1
             {
                 for (int i = 0; i < (finish_index_values - start_index_values); i++)
                 {
-                    string s = Convert.ToString(((byte)values[start_index_values + i]), 2);
-                    // In method 0 the binary string is not zero-padded first, so a value with
-                    // fewer significant bits than mascountbit[i] makes Substring throw.
+                    string s = Convert.ToString(((byte)values[start_index_values + i]), 2).PadLeft(mascountbit[i], '0');
                     str = str + s.Substring(s.Length - mascountbit[i]);
                 }
                 if (str.Length < 8)
                 {
-                    // The loop bound is re-evaluated as str grows, so fewer zeros than needed can
-                    // be appended; a 5-bit string gains only 2.
-                    for (int i = 0; (i < (8 - str.Length)); i++)
+                    for (int i = str.Length; i < 8; i++)
                     {
                         str = str + "0";
                     }
@@ -148,7 +144,7 @@ namespace ClassLibrary1
                 }
                 if (str.Length < 8)
                 {
-                    for (int i = 0; i < (8 - str.Length); i++)
+                    for (int i = str.Length; i < 8; i++)
                     {
                         str = str.Insert(0, "0");
                     }
@@ -239,9 +235,8 @@ namespace ClassLibrary1
             bool err = false;
             try
             {
-                // Same wait as Opros_From but the first limit is 10 s; the inner 32 ms limit is
-                // measured from the start too, so past 10 s it expires immediately and returns
-                // null.
+                // Same wait as Opros_From but the first limit is 10 s; a reply begun by then gets
+                // 32 ms more.
                 while (ComPort.BytesToRead <= 13)
                 {
                     Thread.Sleep(10);
@@ -255,7 +250,7 @@ namespace ClassLibrary1
                         int exitloop = 0;
                         while (ComPort.BytesToRead <= 13)
                         {
-                            TimeSpan tss = TimeSpan.FromMilliseconds(32);
+                            TimeSpan tss = ts + TimeSpan.FromMilliseconds(32);
                             if (tss <= (DateTime.Now - time1))
                             {
                                 err = true;
@@ -447,16 +442,12 @@ namespace ClassLibrary1
                 if (temp != null)
                 {
                     // Compares the reply with the sent packet byte for byte, skipping only leading
-                    // 0xFF bytes. Indexing uses j, not jj3, so the skipped bytes still shift
-                    // nothing: the comparison starts at temp[0] regardless.
-                    for (int jj3 = 0; jj3 < temp.Length; jj3++)
+                    // 0xFF bytes, up to the packet's length.
+                    for (int jj3 = 0; jj3 < temp.Length && j < datar.Length; jj3++)
                     {
-                        // Loops over all 1024 bytes of the read buffer, so past the echo it
-                        // compares zero padding with datar; a datar shorter than the matched
-                        // prefix would throw IndexOutOfRange here.
                         if (!((temp[jj3] == 0xFF) && (jj == 1)))
                         {
-                            if (temp[j] != datar[j])
+                            if (temp[jj3] != datar[j])
                             {
                                 jjj = 0;
                                 break;
@@ -623,9 +614,9 @@ namespace ClassLibrary1
                 
                 if (search == 0)
                 {
-                    // Fallback: the first port that can be opened is used and search is set to 1
-                    // even when its identity does not match, so this path reports success;
-                    // GetTranslator returning null here throws and yields -1.
+                    // Fallback: the first port that can be opened is probed; it counts only when
+                    // its identity contains "LSD". GetTranslator returning null here throws and
+                    // yields -1.
                     int num4 = GetPortNumber();
                     if (num4 >= 0)
                     {
@@ -641,7 +632,7 @@ namespace ClassLibrary1
                         {
                             ComPort.Close();
                         }
-                        search = 1;
+                        search = num5;
                     }
                     else
                     {
@@ -815,9 +806,8 @@ namespace ClassLibrary1
                 }
                 catch (Exception err)
                 {
-                    // The first port that fails to open ends the scan with -2 instead of trying
-                    // later ports.
-                    return -2;
+                    // A port that fails to open is passed over.
+                    continue;
                 }
             }
             return (-1);

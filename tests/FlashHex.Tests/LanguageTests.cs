@@ -43,9 +43,15 @@ namespace FlashHex.Tests
                     Assert.Equal(0, form.LangConf.trueload);
                     Assert.Equal("Успешно завершено", ((string[])Rig.Field(form, "glob_langconf"))[17]);
                 }
+
+                string xx = Path.Combine(Path.GetDirectoryName(Rig.ConfIni), "xx.lng");
+                File.Copy(Path.Combine(Path.GetDirectoryName(Rig.ConfIni), "ru.lng"), xx, true);
+                File.AppendAllText(xx, Environment.NewLine + Environment.NewLine);
+                Assert.Equal(1, new Language().trueload);
             }
             finally
             {
+                File.Delete(Path.Combine(Path.GetDirectoryName(Rig.ConfIni), "xx.lng"));
                 Rig.CopyConf();
             }
         }
