@@ -676,7 +676,10 @@ namespace FlashHex2
 
             double secf = thisresult.TotalSeconds;
             double speed = stateetap / secf;
-            prognozsec = (int)((maxetap - stateetap) / speed);
+            if (speed > 0)
+            {
+                prognozsec = (int)((maxetap - stateetap) / speed);
+            }
             string mes = "";
             switch (state)
             {
@@ -816,6 +819,7 @@ namespace FlashHex2
             {
                 button_start.Enabled = false;
             }
+            button_GetSerialDevice.Enabled = button_start.Enabled;
         }
 
         public void ShowProgress()
@@ -1005,7 +1009,7 @@ namespace FlashHex2
 
             int maxcountdata = 250;
             int numseq = 1;
-            for (int i = 0; i < MasPacket.Count / maxcountdata + 1; i++)
+            for (int i = 0; i < (MasPacket.Count + maxcountdata - 1) / maxcountdata; i++)
             {
                 int maxpointmas = 0;
                 if (i == (MasPacket.Count / maxcountdata))
@@ -1237,7 +1241,7 @@ namespace FlashHex2
                             dopcounter++;
                             continue;
                         }
-                        if (datameasure[dopcounter] == 0x1B || datameasure[dopcounter + 1] == 0x53 || datameasure[dopcounter + 2] == 0x00 || datameasure[dopcounter + 3] == 0x00 || datameasure[dopcounter + 4] == 0x04 || datameasure[dopcounter + 5] == masbytes[5])
+                        if (datameasure[dopcounter] == 0x1B && datameasure[dopcounter + 1] == 0x53 && datameasure[dopcounter + 2] == 0x00 && datameasure[dopcounter + 3] == 0x00 && datameasure[dopcounter + 4] == 0x04 && datameasure[dopcounter + 5] == masbytes[7])
                         {
                             break;
                         }
@@ -1340,7 +1344,7 @@ namespace FlashHex2
                         break;
                     }
                 }
-                if (exitp == COUNT_POPYT_ANSWER)
+                if (exitp > 0)
                 {
                     state = 16;
                     label_info.Invoke(MethodShowInfo);
@@ -1390,7 +1394,7 @@ namespace FlashHex2
         /// </summary>
         /// <param name="MasBigPackets">массив больших пакетов</param>
         /// <param name="type">тип функции - должен быть равен 1 всегда</param>
-        /// <returns>-3 - остановлено пользователем, -counterror - возникали притыки в записи, 1 - успешно</returns>
+        /// <returns>-3 - остановлено пользователем, -1 - пакет не записан, запись остановлена, 1 - успешно</returns>
         public int AllPacketsOnDevice(ArrayList MasBigPackets, int type)
         {
             state = 6;
@@ -1439,6 +1443,13 @@ namespace FlashHex2
                         counterror++;
                         break;
                     }
+                }
+                if (count_err > 0)
+                {
+                    OprosToStop();      //устройство оставляет старую программу
+                    state = 16;
+                    label_info.Invoke(MethodShowInfo);
+                    return -1;          //запись окончательно неудачная
                 }
                 stateetap = i + 1;
                 label_info.Invoke(MethodShowInfo);
@@ -1618,6 +1629,7 @@ namespace FlashHex2
             }
 
             button_start.Enabled = false;
+            button_GetSerialDevice.Enabled = false;
             InitThread();
         }
         
@@ -1766,7 +1778,7 @@ namespace FlashHex2
             //конвертация в большие пакеты
             int maxcountdata = 120; //макс. кол-во малых пакетов в одном большом
             int numseq = 1;
-            for (int i = 0; i < MasPackets.Count / maxcountdata + 1; i++) //кол-во больших пакетов
+            for (int i = 0; i < (MasPackets.Count + maxcountdata - 1) / maxcountdata; i++) //кол-во больших пакетов
             {
                 int maxpointmas = 0;
                 if (i == (MasPackets.Count / maxcountdata))
@@ -2110,6 +2122,8 @@ namespace FlashHex2
                 type_device = -1;
                 bigstep = -1;
                 step3_state = 0;
+                this.Invoke(new Action(() => { button_stop.Enabled = true; label_bigstep.ForeColor = System.Drawing.Color.Black; }));
+                label_bigstep.Invoke(MethodShowInfo);
                 button_start.Invoke(MethodEnable);
                 if (CurrTr.ComPort.IsOpen)
                 {
@@ -2495,7 +2509,7 @@ namespace FlashHex2
             }
 
 
-            if (ttwar[0] == 0x1B && ttwar[1] == 0x53 && ttwar[2] == 0x00 && ttwar[3] == 0x00 && ttwar[4] == 0x0A && packit2[7] == mma1[2] && packit2[8] == mma1[1] && packit2[9] == mma1[0])//пришёл серийный
+            if (ttwar[0] == 0x1B && ttwar[1] == 0x53 && ttwar[2] == 0x00 && ttwar[3] == 0x00 && ttwar[4] == 0x0A && ttwar[5] == mma1[2] && ttwar[6] == mma1[1] && ttwar[7] == mma1[0])//пришёл серийный
             {
                 byte[] serial_dev = new byte[4];
                 serial_dev[0] = ttwar[5];
@@ -2853,6 +2867,11 @@ namespace FlashHex2
         {
             if (tabControl1.SelectedIndex == 2)
             {
+                if (BaseTimer != null && BaseTimer.IsAlive)
+                {
+                    label_InfoWR.Text = glob_langconf[39];  //программатор занят прошивкой
+                    return;
+                }
                 Thread InfoWrTrHhread = new Thread(GetInfoWrTr);
                 InfoWrTrHhread.IsBackground = true;      //завершит автоматически все потоки
                 InfoWrTrHhread.Priority = ThreadPriority.Highest;

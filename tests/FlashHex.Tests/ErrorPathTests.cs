@@ -1,4 +1,6 @@
+using System.Collections;
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -42,6 +44,13 @@ namespace FlashHex.Tests
                 rig.Click("button_start");
                 rig.WaitForThread("BaseTimer");
                 Assert.Equal("Программатор не найден", rig.Text("label_info"));
+
+                // A big packet that no try gets through ends the write as failed, not as done.
+                ArrayList packets = rig.Form.ConvertDSMasBigPacket(new[] { "000000000102030405060708" });
+                Thread worker = new Thread(() => rig.Form.AllPacketsOnDevice(packets, 1));
+                worker.Start();
+                rig.WaitFor(() => !worker.IsAlive);
+                Assert.Equal("Ошибка записи.", rig.Text("label_info"));
             }
             using (Rig rig = new Rig(firmware: Directory.CreateDirectory("nofirmware").FullName))
             {

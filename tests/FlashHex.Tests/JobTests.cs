@@ -20,6 +20,10 @@ namespace FlashHex.Tests
                 rig.Click("button_start");
                 rig.WaitFor(() => rig.Get<Button>("button_tdsel").Visible);
                 Assert.False(rig.Get<Button>("button_tdsel").InvokeRequired, "Continue must be a window of the form's thread, or nobody can click it");
+                rig.Get<TabControl>("tabControl1").SelectedIndex = 2;
+                Assert.Equal("Ошибка получения информации", rig.Text("label_InfoWR"));
+                Assert.False(rig.Get<Button>("button_GetSerialDevice").Enabled, "the programmer is the run's until it ends");
+                rig.Get<TabControl>("tabControl1").SelectedIndex = 0;
                 rig.Click("button_tdsel");
                 Assert.Equal(new[] { "Вы не выбрали тип платы!" }, rig.Messages);
                 rig.Get<ComboBox>("comboBox_typepl").SelectedIndex = 1;
@@ -27,6 +31,7 @@ namespace FlashHex.Tests
                 rig.WaitForThread("BaseTimer");
 
                 Assert.Equal("Успешно завершено", rig.Text("label_info"));
+                Assert.True(rig.Get<Button>("button_GetSerialDevice").Enabled);
                 Assert.False(rig.Get<ComboBox>("comboBox_typedev").Visible);
                 Assert.Equal(rig.Get<Panel>("panel_progressbase").Width, rig.Get<Panel>("panel_progress").Width);
                 Assert.Equal("2|0|1", rig.Fetch("work3.php?op=3&s=4660"));

@@ -1,6 +1,9 @@
 using System;
 using System.Collections;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using ClassLibrary1;
 using FlashHex2;
 using Xunit;
@@ -32,6 +35,32 @@ namespace FlashHex.Tests
                         Assert.Equal(records[record], BitConverter.ToString(packet, 8 + 12 * r, 12).Replace("-", ""));
                     }
                 }
+            }
+        }
+
+        // On a line that echoes what it is sent (socat and cat as COM8): the library's packet check
+        // takes the echo, the form's big packet check wants the programmer's acknowledgement.
+        [Fact]
+        public void AnEchoPassesTheEchoCheckButDoesNotAcknowledgeABigPacket()
+        {
+            File.Delete("COM8");
+            using (Process line = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=COM8 EXEC:cat") { UseShellExecute = false }))
+            using (MainForm form = new MainForm())
+            {
+                while (!File.Exists("COM8"))
+                {
+                    Thread.Sleep(20);
+                }
+                TranslatorInfo echo = (TranslatorInfo)Rig.Field(form, "CurrTr");
+                Assert.Equal(0, echo.InitComPort(8));
+
+                Assert.Equal(-1, form.OprosBigPacket((byte[])form.ConvertDSMasBigPacket(new[] { "000000000102030405060708" })[0], 1));
+                Thread.Sleep(100);
+                echo.ComPort.DiscardInBuffer();
+                Assert.Equal(1, echo.OprosOnePacket(new byte[] { 0x1B, 0x53, 0x00, 0x0E, 0, 0, 0x03, 0, 0, 0, 0, 0, 0, 0, 0x1B, 0x45 }));
+                echo.ComPort.Close();
+                line.Kill();
+                line.WaitForExit();
             }
         }
 
