@@ -2120,9 +2120,9 @@ namespace FlashHex2
                 OprosToStop();
                 is_enable = 1;
                 type_device = -1;
-                bigstep = -1;
                 step3_state = 0;
-                this.Invoke(new Action(() => { button_stop.Enabled = true; label_bigstep.ForeColor = System.Drawing.Color.Black; }));
+                button_stop.Invoke(MethodStepManipul); //шаг 3 без подготовки: кнопка снова доступна
+                bigstep = -1;
                 label_bigstep.Invoke(MethodShowInfo);
                 button_start.Invoke(MethodEnable);
                 if (CurrTr.ComPort.IsOpen)

@@ -36,6 +36,7 @@ namespace FlashHex.Tests
             Assert.Equal("Серийник успешно установлен во временное хранилище! Теперь следует незамедлительно прошить нужное устройство." + Environment.NewLine + "Осталось запросов серийного номера: ", ru.LanguageBase["GetSerialDevice16"]);
 
             File.WriteAllText(Rig.ConfIni, "language xx");
+            string xx = Path.Combine(Path.GetDirectoryName(Rig.ConfIni), "xx.lng");
             try
             {
                 using (MainForm form = new MainForm())
@@ -44,14 +45,13 @@ namespace FlashHex.Tests
                     Assert.Equal("Успешно завершено", ((string[])Rig.Field(form, "glob_langconf"))[17]);
                 }
 
-                string xx = Path.Combine(Path.GetDirectoryName(Rig.ConfIni), "xx.lng");
                 File.Copy(Path.Combine(Path.GetDirectoryName(Rig.ConfIni), "ru.lng"), xx, true);
                 File.AppendAllText(xx, Environment.NewLine + Environment.NewLine);
                 Assert.Equal(1, new Language().trueload);
             }
             finally
             {
-                File.Delete(Path.Combine(Path.GetDirectoryName(Rig.ConfIni), "xx.lng"));
+                File.Delete(xx);
                 Rig.CopyConf();
             }
         }
