@@ -9,7 +9,7 @@ root=$(cd "$(dirname "$0")/.." && pwd)
 dotnet build "$root/FlashHex.slnx" -v q -nologo
 gcc -shared -fPIC -o "$root/stubs/ptyfix.so" "$root/stubs/ptyfix.c" -ldl
 port=${FLASHSERVER_PORT:-8123}
-app=$root/002_FlashHex2/bin/Debug/net48
+app=$root/FlashHex2/bin/Debug/net48
 cd "$app"
 mono "$root/stubs/FlashServer/bin/Debug/net48/FlashServer.exe" "$port" &
 server=$!
