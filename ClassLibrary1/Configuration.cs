@@ -12,18 +12,18 @@ namespace ClassLibrary1
         {
             try
             {
-                string[] langtext = File.ReadAllLines(Application.StartupPath + "\\conf\\" + "conf.ini", Encoding.GetEncoding(1251));
+                string[] strconfig = File.ReadAllLines(Application.StartupPath + "\\conf\\" + "conf.ini", Encoding.GetEncoding(1251));
                 // Only the first two space-separated words survive a rewrite; any further words on
                 // the line are dropped.
-                string[] temptext = langtext[index].Split(new char[] { ' ' });
+                string[] temptext = strconfig[index].Split(new char[] { ' ' });
                 temptext[1] = value;
-                langtext[index] = temptext[0] + " " + temptext[1];
+                strconfig[index] = temptext[0] + " " + temptext[1];
                 // The whole file is rewritten; returns -1 on any failure, including an index past
                 // the last line.
-                File.WriteAllLines(Application.StartupPath + "\\conf\\" + "conf.ini", langtext, Encoding.GetEncoding(1251));
+                File.WriteAllLines(Application.StartupPath + "\\conf\\" + "conf.ini", strconfig, Encoding.GetEncoding(1251));
 
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return (-1);
             }
@@ -48,7 +48,7 @@ namespace ClassLibrary1
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
             }
         }

@@ -17,27 +17,27 @@ namespace ClassLibrary1
             try
             {
 
-                string[] langtext = File.ReadAllLines(Application.StartupPath + "\\conf\\" + "conf.ini", Encoding.GetEncoding(1251));
+                string[] strconfig = File.ReadAllLines(Application.StartupPath + "\\conf\\" + "conf.ini", Encoding.GetEncoding(1251));
                 // The first line of conf.ini is split on spaces; its second word names the
                 // language file, conf\<word>.lng, read as Windows-1251.
-                string[] temptext = langtext[0].Split(new char[]{' '});
+                string[] temptext = strconfig[0].Split(new char[]{' '});
                 lang = temptext[1];
-                string[] strconfig = File.ReadAllLines(Application.StartupPath + "\\conf\\" + temptext[1] + ".lng", Encoding.GetEncoding(1251));
+                string[] langtext = File.ReadAllLines(Application.StartupPath + "\\conf\\" + temptext[1] + ".lng", Encoding.GetEncoding(1251));
                 string[] separat = new string[] { "; " };
-                for (int i = 0; i < strconfig.Length; i++)
+                for (int i = 0; i < langtext.Length; i++)
                 {
                     // Lines starting with // are comments; empty and one-character lines are
                     // passed over.
-                    if (strconfig[i].Length > 1 && !((strconfig[i][0] == '/') && (strconfig[i][1] == '/')))
+                    if (langtext[i].Length > 1 && !((langtext[i][0] == '/') && (langtext[i][1] == '/')))
                     {
-                        string[] temptextlang = strconfig[i].Split(separat, StringSplitOptions.RemoveEmptyEntries);
+                        string[] temptextlang = langtext[i].Split(separat, StringSplitOptions.RemoveEmptyEntries);
                         // Each entry is "key; text", with <br> turned into a line break; a
                         // duplicate key throws and stops loading.
                         LanguageBase.Add(temptextlang[0], temptextlang[1].Replace("<br>", Environment.NewLine));
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 trueload = 0;
             }

@@ -25,8 +25,6 @@ namespace ClassLibrary1
 
         public int InitComPort(int ComPortNumber)
         {
-            bool open = false;
-
             try
             {
                 // An existing open port is closed before reconfiguring so the same COM number can
@@ -40,7 +38,7 @@ namespace ClassLibrary1
                     }
                 }
             }
-            catch (Exception err1)
+            catch (Exception)
             {
             }
 
@@ -55,7 +53,7 @@ namespace ClassLibrary1
                 ComPort.DataBits = 8;
                 ComPort.ReadBufferSize = 440000;
             }
-            catch (Exception err1)
+            catch (Exception)
             {
             }
 
@@ -66,7 +64,7 @@ namespace ClassLibrary1
                     ComPort.Open();
                 }
             }
-            catch (Exception err)
+            catch (Exception)
             {
                 // Returns -1 if the port cannot be opened, for instance when it is absent or held
                 // by another program; 0 means open.
@@ -77,28 +75,11 @@ namespace ClassLibrary1
 
         public int Opros_to(byte[] datab)
         {
-            byte[] buffer;
-            MemoryStream stream = null;
-            BinaryWriter writer = null;
-
-            stream = new MemoryStream();
-            writer = new BinaryWriter(stream);
-
-
-            for (int i = 0; i < datab.Length; i++)
-            {
-                writer.Write(datab[i]);
-            }
-            writer.Flush();
-            buffer = stream.ToArray();
-
             try
             {
-                // The packet is written unchanged; the copy through MemoryStream produces the same
-                // bytes.
-                ComPort.Write(buffer, 0, buffer.Length);
+                ComPort.Write(datab, 0, datab.Length);
             }
-            catch (Exception err)
+            catch (Exception)
             {
                 return (-1);
             }
@@ -108,7 +89,6 @@ namespace ClassLibrary1
 
         byte MasIntToByte(int[] values, int[] mascountbit, int method, int start_index_values, int finish_index_values)
         {
-            byte result;
             string str = "";
             // Method 0 packs the low mascountbit[i] bits of each value left to right and pads with
             // zeros on the right; other methods prepend each field, so the first value ends up in
@@ -151,15 +131,12 @@ namespace ClassLibrary1
                 }
             }
             // A result longer than 8 bits keeps only its low byte after the cast.
-            int num4 = Convert.ToInt32(str, 2);
-            result = (byte)num4;
-            return result;
+            return (byte)Convert.ToInt32(str, 2);
         }
 
         public byte[] Opros_From()
         {
             byte[] mas = new byte[1024];
-            MemoryStream buffer = new MemoryStream();
 
             DateTime time1 = DateTime.Now;
             TimeSpan ts = TimeSpan.FromMilliseconds(16);
@@ -201,7 +178,7 @@ namespace ClassLibrary1
                 CountMillisecWaiting.Add(res.TotalMilliseconds);
 
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return (null);
             }
@@ -228,7 +205,6 @@ namespace ClassLibrary1
         public byte[] Opros_FromStart()
         {
             byte[] mas = new byte[1024];
-            MemoryStream buffer = new MemoryStream();
 
             DateTime time1 = DateTime.Now;
             TimeSpan ts = TimeSpan.FromMilliseconds(10000);
@@ -269,7 +245,7 @@ namespace ClassLibrary1
                 CountMillisecWaiting.Add(res.TotalMilliseconds);
 
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return (null);
             }
@@ -293,7 +269,6 @@ namespace ClassLibrary1
         public byte[] Opros_FromByteFl(int byte_oj, int timeout)
         {
             byte[] mas = new byte[1024];
-            MemoryStream buffer = new MemoryStream();
 
             DateTime time1 = DateTime.Now;
             TimeSpan ts = TimeSpan.FromMilliseconds(timeout);
@@ -315,7 +290,7 @@ namespace ClassLibrary1
                 CountMillisecWaiting.Add(res.TotalMilliseconds);
 
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return (null);
             }
@@ -339,7 +314,6 @@ namespace ClassLibrary1
         public byte[] Opros_FromBigPack()
         {
             byte[] mas = new byte[1024];
-            MemoryStream buffer = new MemoryStream();
 
             DateTime time1 = DateTime.Now;
             TimeSpan ts = TimeSpan.FromMilliseconds(10000);
@@ -360,7 +334,7 @@ namespace ClassLibrary1
                 CountMillisecWaiting.Add(res.TotalMilliseconds);
 
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return (null);
             }
@@ -423,51 +397,50 @@ namespace ClassLibrary1
 
         public int OprosOnePacket(byte[] datar)
         {
-            byte[] temp;
-            int iswhile;
-            iswhile = 0;
+            byte[] reply;
+            int is_ok;
+            is_ok = 0;
 
             // Sends the packet up to 5 times until an echo matching it comes back; returns 1 on a
             // match, -1 after five misses.
             for (int i = 0; i < 5; i++)
             {
-                int mascounttry;
-                int cc = Opros_to(datar);
+                Opros_to(datar);
                 Thread.Sleep(10);
-                temp = Opros_From();
-                int j = 0;
-                int jj = 1;
-                int jjj = 1;
+                reply = Opros_From();
+                int matched = 0;
+                int is_first = 1;
+                int is_match = 1;
 
-                if (temp != null)
+                if (reply != null)
                 {
                     // Compares the reply with the sent packet byte for byte, skipping only leading
                     // 0xFF bytes, up to the packet's length.
-                    for (int jj3 = 0; jj3 < temp.Length && j < datar.Length; jj3++)
+                    for (int pos = 0; pos < reply.Length && matched < datar.Length; pos++)
                     {
-                        if (!((temp[jj3] == 0xFF) && (jj == 1)))
+                        if (!((reply[pos] == 0xFF) && (is_first == 1)))
                         {
-                            if (temp[jj3] != datar[j])
+                            if (reply[pos] != datar[matched])
                             {
-                                jjj = 0;
+                                is_match = 0;
                                 break;
                             }
-                            j++;
-                            jj = 0;
+                            matched++;
+                            is_first = 0;
                         }
                     }
                 }
                 else
                 {
-                    jjj = 0;
+                    is_match = 0;
                 }
-                if (jjj == 1)
+                if (is_match == 1)
                 {
-                    iswhile = 1;
+                    is_ok = 1;
                     break;
                 }
             }
-            if (iswhile == 0)
+            if (is_ok == 0)
             {
                 return (-1);
             }
@@ -477,10 +450,7 @@ namespace ClassLibrary1
         string Opros_GetRetrasl()
         {
             byte[] mas = new byte[1024];
-            MemoryStream buffer = null;
             DateTime time1;
-            BinaryReader response = null;
-            buffer = new MemoryStream();
             time1 = DateTime.Now;
             TimeSpan ts = TimeSpan.FromMilliseconds(50);
             bool err = false;
@@ -497,7 +467,7 @@ namespace ClassLibrary1
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return (null);
             }
@@ -518,13 +488,9 @@ namespace ClassLibrary1
                 return (null);
             }
 
-            buffer = new MemoryStream(mas);
-            response = new BinaryReader(buffer);
-            BinaryReader response2 = response;
             // Only the first 7 bytes are decoded as ASCII; if fewer arrived, the zero padding
             // becomes NUL characters in the string.
-            byte[] value = response2.ReadBytes(7);
-            return (System.Text.Encoding.ASCII.GetString(value));
+            return (System.Text.Encoding.ASCII.GetString(mas, 0, 7));
         }
 
         bool CheckCrc(byte[] massbytes)
@@ -575,7 +541,6 @@ namespace ClassLibrary1
                 for (searched = 1; searched < 201; searched++)
                 {
                     Thread.Sleep(5);
-                    TranslatorInfo cp1 = new TranslatorInfo();
                     int result = InitComPort(searched);
                     Thread.Sleep(2);
                     // Progress for a UI to poll; it reaches 99 at COM200, never 100.
@@ -617,22 +582,22 @@ namespace ClassLibrary1
                     // Fallback: the first port that can be opened is probed; it counts only when
                     // its identity contains "LSD". GetTranslator returning null here throws and
                     // yields -1.
-                    int num4 = GetPortNumber();
-                    if (num4 >= 0)
+                    int port_number = GetPortNumber();
+                    if (port_number >= 0)
                     {
-                        InitComPort(num4);
+                        InitComPort(port_number);
                         translator = GetTranslator();
                         Thread.Sleep(15);
-                        int num5 = 0;
+                        int mastranslator = 0;
                         if (translator.Contains("LSD"))
                         {
-                            num5 = 1;
+                            mastranslator = 1;
                         }
-                        if (num5 == 0)
+                        if (mastranslator == 0)
                         {
                             ComPort.Close();
                         }
-                        search = num5;
+                        search = mastranslator;
                     }
                     else
                     {
@@ -648,7 +613,7 @@ namespace ClassLibrary1
                     return -1;
                 }
             }
-            catch (Exception exception1)
+            catch (Exception)
             {
                 return -1;
             }
@@ -696,7 +661,7 @@ namespace ClassLibrary1
                 }
 
             }
-            catch (Exception exception1)
+            catch (Exception)
             {
                 return -1;
             }
@@ -722,7 +687,7 @@ namespace ClassLibrary1
                             sp.Open();
                             if (sp.IsOpen) sp.Close();
                         }
-                        catch(Exception trycatch)
+                        catch (Exception)
                         {
                         }
                     }
@@ -775,13 +740,13 @@ namespace ClassLibrary1
 
                     }
                 }
-                catch (Exception exception1)
+                catch (Exception)
                 {
                     return -1;
                 }
                 return -1;
             }
-            catch (Exception exception1)
+            catch (Exception)
             {
                 return -1;
             }
@@ -804,7 +769,7 @@ namespace ClassLibrary1
                         return PortNumber;
                     }
                 }
-                catch (Exception err)
+                catch (Exception)
                 {
                     // A port that fails to open is passed over.
                     continue;
