@@ -953,8 +953,7 @@ namespace FlashHex2
                                     mp[10] = 0xff;
                                 }
 
-                                int crcc = CurrTr.CalcCrc(mp, 2, 9);
-                                mp[11] = (byte)crcc;
+                                mp[11] = CurrTr.CalcCrc(mp, 2, 9);
 
                                 mp[12] = 0x1b;
                                 mp[13] = 0x45;
@@ -985,7 +984,7 @@ namespace FlashHex2
                     masforwr[i] += num[j].ToString("X") + " ";
                 }
             }
-            System.IO.File.WriteAllLines("on.txt", (string[])masforwr);
+            System.IO.File.WriteAllLines("on.txt", masforwr);
 
             typecurrproc = 2;
             state = 4;
@@ -1065,8 +1064,7 @@ namespace FlashHex2
                     nextBigPack[8 + pointmasnew] = mp[10];
                     pointmasnew++;
                 }
-                int crc2 = CurrTr.CalcCrc(nextBigPack, 2, 8 + pointmasnew - 1);
-                nextBigPack[8 + pointmasnew] = (byte)crc2;
+                nextBigPack[8 + pointmasnew] = CurrTr.CalcCrc(nextBigPack, 2, 8 + pointmasnew - 1);
 
                 MasBigPackets.Add(nextBigPack);
             }
@@ -1595,9 +1593,7 @@ namespace FlashHex2
             {
                 if (sfsf.Contains("COM"))
                 {
-                    string sff = sfsf.Replace("COM", "");
-                    int nn = Convert.ToInt32(sff);
-                    comport_number = nn;
+                    comport_number = Convert.ToInt32(sfsf.Replace("COM", ""));
                 }
                 else
                 {
@@ -1767,9 +1763,7 @@ namespace FlashHex2
                 byte[] thispack = new byte[thisst.Length / 2];
                 for (int j = 0; j < thisst.Length; j += 2)
                 {
-                    string ssv = thisst.Substring(j, 2);
-                    byte dfvb = Convert.ToByte(ssv, 16);
-                    thispack[j / 2] = dfvb;
+                    thispack[j / 2] = Convert.ToByte(thisst.Substring(j, 2), 16);
 
                 }
                 MasPackets.Add(thispack);
@@ -1840,8 +1834,7 @@ namespace FlashHex2
                     pointmasnew++;
                 }
 
-                int crc2 = CurrTr.CalcCrc(nextBigPack, 2, 8 + pointmasnew - 1);
-                nextBigPack[8 + pointmasnew] = (byte)crc2;
+                nextBigPack[8 + pointmasnew] = CurrTr.CalcCrc(nextBigPack, 2, 8 + pointmasnew - 1);
 
                 MasBigPackets.Add(nextBigPack);
             }
@@ -1894,7 +1887,7 @@ namespace FlashHex2
             bigstep = 1;
             label_bigstep.Invoke(MethodShowInfo);
             //----------------------------------
-            int[] serial_n = new int[2];
+            int[] serial_n;
 
             //----------------------------------
             //получаем серийный контроллера
@@ -2481,8 +2474,7 @@ namespace FlashHex2
         public int SetSerialDevice(int serial_n)
         {
             int serial_d = 0;
-            byte[] mma1 = new byte[4];
-            mma1 = BitConverter.GetBytes(serial_n);
+            byte[] mma1 = BitConverter.GetBytes(serial_n);
 
             byte[] packit2 = new byte[10];
             packit2[0] = 0x1b;
@@ -2591,9 +2583,7 @@ namespace FlashHex2
             {
                 if (sfsf.Contains("COM"))
                 {
-                    string sff = sfsf.Replace("COM", "");
-                    int nn = Convert.ToInt32(sff);
-                    comport_number = nn;
+                    comport_number = Convert.ToInt32(sfsf.Replace("COM", ""));
                 }
                 else
                 {
@@ -2896,9 +2886,7 @@ namespace FlashHex2
                 {
                     if (sfsf.Contains("COM"))
                     {
-                        string sff = sfsf.Replace("COM", "");
-                        int nn = Convert.ToInt32(sff);
-                        comport_number = nn;
+                        comport_number = Convert.ToInt32(sfsf.Replace("COM", ""));
                     }
                     else
                     {
