@@ -56,8 +56,8 @@ namespace FlashHex2
         private DateTime start;
         private int counttmz = 0;
 
-        private Thread BaseTimer;
-        private Thread StopTimer;
+        private Thread BaseThread;
+        private Thread StopThread;
         private MethodInvoker MethodShowInfo;
         private MethodInvoker MethodProgress;
         private MethodInvoker MethodEnable;
@@ -189,7 +189,7 @@ namespace FlashHex2
             this.button_start.TabIndex = 1;
             this.button_start.Text = "Старт";
             this.button_start.UseVisualStyleBackColor = true;
-            this.button_start.Click += new System.EventHandler(this.button_start_Click_1);
+            this.button_start.Click += new System.EventHandler(this.button_start_Click);
 
             this.label_info.AutoSize = true;
             this.label_info.Location = new System.Drawing.Point(36, 115);
@@ -1577,7 +1577,7 @@ namespace FlashHex2
         }
 
 
-        private void button_start_Click_1(object sender, EventArgs e)
+        private void button_start_Click(object sender, EventArgs e)
         {
             stopping = 0;
             ShowComPorts();
@@ -1631,11 +1631,11 @@ namespace FlashHex2
         
         private void InitThread()
         {
-            BaseTimer = new Thread(BaseProcess2);
-            BaseTimer.IsBackground = true;      //завершит автоматически все потоки
-            BaseTimer.Priority = ThreadPriority.Highest;
-            BaseTimer.SetApartmentState(ApartmentState.STA);
-            BaseTimer.Start();
+            BaseThread = new Thread(BaseProcess2);
+            BaseThread.IsBackground = true;      //завершит автоматически все потоки
+            BaseThread.Priority = ThreadPriority.Highest;
+            BaseThread.SetApartmentState(ApartmentState.STA);
+            BaseThread.Start();
         }
 
         private void ShowComPorts()
@@ -2182,11 +2182,11 @@ namespace FlashHex2
                 return;
             }
 
-            StopTimer = new Thread(StopProcess);
-            StopTimer.IsBackground = true;      //завершит автоматически все потоки
-            StopTimer.Priority = ThreadPriority.Highest;
-            StopTimer.SetApartmentState(ApartmentState.STA);
-            StopTimer.Start();
+            StopThread = new Thread(StopProcess);
+            StopThread.IsBackground = true;      //завершит автоматически все потоки
+            StopThread.Priority = ThreadPriority.Highest;
+            StopThread.SetApartmentState(ApartmentState.STA);
+            StopThread.Start();
             return;
         }
 
@@ -2197,7 +2197,7 @@ namespace FlashHex2
             {
                 return;
             }
-            if (bigstep == -1 || this.BaseTimer == null)
+            if (bigstep == -1 || this.BaseThread == null)
             {
                 return; //экстренный случай: делать нечего - процесс не запущен или уже остановлен
             }
@@ -2257,10 +2257,10 @@ namespace FlashHex2
                 CurrTr.ComPort.Close();
             }
 
-            if (BaseTimer != null)
+            if (BaseThread != null)
             {
-                BaseTimer.Abort();                  //остановка главного процесса
-                BaseTimer = null;
+                BaseThread.Abort();                  //остановка главного процесса
+                BaseThread = null;
             }
 
             //----------------------------------
@@ -2439,11 +2439,11 @@ namespace FlashHex2
                 return;
             }
 
-            StopTimer = new Thread(StopProcess);
-            StopTimer.IsBackground = true;      //завершит автоматически все потоки
-            StopTimer.Priority = ThreadPriority.Highest;
-            StopTimer.SetApartmentState(ApartmentState.STA);
-            StopTimer.Start();
+            StopThread = new Thread(StopProcess);
+            StopThread.IsBackground = true;      //завершит автоматически все потоки
+            StopThread.Priority = ThreadPriority.Highest;
+            StopThread.SetApartmentState(ApartmentState.STA);
+            StopThread.Start();
 
             DateTime fg2 = DateTime.Now;
             while (bigstep > -1)
@@ -2857,16 +2857,16 @@ namespace FlashHex2
         {
             if (tabControl1.SelectedIndex == 2)
             {
-                if (BaseTimer != null && BaseTimer.IsAlive)
+                if (BaseThread != null && BaseThread.IsAlive)
                 {
                     label_InfoWR.Text = glob_langconf[39];  //программатор занят прошивкой
                     return;
                 }
-                Thread InfoWrTrHhread = new Thread(GetInfoWrTr);
-                InfoWrTrHhread.IsBackground = true;      //завершит автоматически все потоки
-                InfoWrTrHhread.Priority = ThreadPriority.Highest;
-                InfoWrTrHhread.SetApartmentState(ApartmentState.STA);
-                InfoWrTrHhread.Start();
+                Thread InfoWrTrThread = new Thread(GetInfoWrTr);
+                InfoWrTrThread.IsBackground = true;      //завершит автоматически все потоки
+                InfoWrTrThread.Priority = ThreadPriority.Highest;
+                InfoWrTrThread.SetApartmentState(ApartmentState.STA);
+                InfoWrTrThread.Start();
             }
         }
 

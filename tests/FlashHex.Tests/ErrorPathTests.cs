@@ -15,7 +15,7 @@ namespace FlashHex.Tests
             using (Rig rig = new Rig())
             {
                 rig.Click("button_start");
-                rig.WaitForThread("BaseTimer");
+                rig.WaitForThread("BaseThread");
                 Assert.Equal("Программатор деактивирован (прошивка невозможна)", rig.Text("label_info"));
 
                 rig.Get<TabControl>("tabControl1").SelectedIndex = 2;
@@ -36,13 +36,13 @@ namespace FlashHex.Tests
             {
                 rig.Server.Grant(Rig.ProgrammerSerial, 1, 0);
                 rig.Click("button_start");
-                rig.WaitForThread("BaseTimer");
+                rig.WaitForThread("BaseThread");
                 Assert.Equal("Прошиваемое устройство не готово для записи. Ошибка!", rig.Text("label_info"));
             }
             using (Rig rig = new Rig(null))
             {
                 rig.Click("button_start");
-                rig.WaitForThread("BaseTimer");
+                rig.WaitForThread("BaseThread");
                 Assert.Equal("Программатор не найден", rig.Text("label_info"));
 
                 // A big packet that no try gets through ends the write as failed, not as done.
@@ -59,7 +59,7 @@ namespace FlashHex.Tests
                 rig.WaitFor(() => rig.Get<Button>("button_tdsel").Visible);
                 rig.Get<ComboBox>("comboBox_typepl").SelectedIndex = 0;
                 rig.Click("button_tdsel");
-                rig.WaitForThread("BaseTimer");
+                rig.WaitForThread("BaseThread");
                 Assert.Equal("Ошибка получения данных. Проверьте подключение к Интернету", rig.Text("label_info"));
                 Assert.False(File.Exists(rig.ImageFile));
             }

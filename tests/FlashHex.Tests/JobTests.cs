@@ -28,7 +28,7 @@ namespace FlashHex.Tests
                 Assert.Equal(new[] { "Вы не выбрали тип платы!" }, rig.Messages);
                 rig.Get<ComboBox>("comboBox_typepl").SelectedIndex = 1;
                 rig.Click("button_tdsel");
-                rig.WaitForThread("BaseTimer");
+                rig.WaitForThread("BaseThread");
 
                 Assert.Equal("Успешно завершено", rig.Text("label_info"));
                 Assert.True(rig.Get<Button>("button_GetSerialDevice").Enabled);
@@ -49,7 +49,7 @@ namespace FlashHex.Tests
                 rig.Click("button_start");
                 rig.WaitFor(() => rig.Get<Button>("button_tdsel").Visible);
                 rig.Click("button_stop");
-                rig.WaitForThread("StopTimer");
+                rig.WaitForThread("StopThread");
 
                 Assert.False(rig.Get<ComboBox>("comboBox_typedev").Visible);
                 Assert.False(rig.Get<ComboBox>("comboBox_typepl").Visible);

@@ -96,7 +96,7 @@ namespace FlashHex.Tests
             }
         }
 
-        // Waits for the form's thread in the named field (BaseTimer, StopTimer) to end.
+        // Waits for the form's thread in the named field (BaseThread, StopThread) to end.
         public void WaitForThread(string field)
         {
             Thread thread = Get<Thread>(field);
