@@ -575,30 +575,30 @@ namespace FlashHex2
 
         private void StepManipul()
         {
-            string[] respas = new string[10];
+            string[] maslang = new string[10];
             if (LangConf.trueload == 1)
             {
-                respas[0] = LangConf.LanguageBase["button_stop"] as string;
-                respas[1] = LangConf.LanguageBase["button_stop2"] as string;
-                respas[2] = LangConf.LanguageBase["comboBox_deviceGS1"] as string;
-                respas[3] = LangConf.LanguageBase["comboBox_deviceGS2"] as string;
-                respas[4] = LangConf.LanguageBase["comboBox_deviceGS3"] as string;
-                respas[5] = LangConf.LanguageBase["comboBox_deviceGS4"] as string;
-                respas[6] = LangConf.LanguageBase["retrans"] as string;
-                respas[7] = LangConf.LanguageBase["regeneration_unit"] as string;
-                respas[8] = LangConf.LanguageBase["radiobomb"] as string;
+                maslang[0] = LangConf.LanguageBase["button_stop"] as string;
+                maslang[1] = LangConf.LanguageBase["button_stop2"] as string;
+                maslang[2] = LangConf.LanguageBase["comboBox_deviceGS1"] as string;
+                maslang[3] = LangConf.LanguageBase["comboBox_deviceGS2"] as string;
+                maslang[4] = LangConf.LanguageBase["comboBox_deviceGS3"] as string;
+                maslang[5] = LangConf.LanguageBase["comboBox_deviceGS4"] as string;
+                maslang[6] = LangConf.LanguageBase["retrans"] as string;
+                maslang[7] = LangConf.LanguageBase["regeneration_unit"] as string;
+                maslang[8] = LangConf.LanguageBase["radiobomb"] as string;
             }
             else
             {
-                respas[0] = "Остановить";
-                respas[1] = "Остановка...";
-                respas[2] = "Оружие";
-                respas[3] = "Повязка";
-                respas[4] = "Радиобаза";
-                respas[5] = "Контрольная точка";
-                respas[6] = "Ретранслятор";
-                respas[7] = "Модуль регенерации";
-                respas[8] = "Радиобомба";
+                maslang[0] = "Остановить";
+                maslang[1] = "Остановка...";
+                maslang[2] = "Оружие";
+                maslang[3] = "Повязка";
+                maslang[4] = "Радиобаза";
+                maslang[5] = "Контрольная точка";
+                maslang[6] = "Ретранслятор";
+                maslang[7] = "Модуль регенерации";
+                maslang[8] = "Радиобомба";
             }
 
             switch (bigstep)
@@ -607,7 +607,7 @@ namespace FlashHex2
                     comboBox_typedev.Visible = false;
                     button_tdsel.Visible = false;
                     comboBox_typepl.Visible = false;
-                    button_stop.Text = respas[0];
+                    button_stop.Text = maslang[0];
                     break;
                 case 2:
                     if (serial_dev == 65793)
@@ -617,23 +617,23 @@ namespace FlashHex2
                     else if (serial_dev >= 7340032)
                     {
                         comboBox_typedev.Items.Clear();
-                        comboBox_typedev.Items.Add(respas[3]);
-                        comboBox_typedev.Items.Add(respas[4]);
-                        comboBox_typedev.Items.Add(respas[5]);
-                        comboBox_typedev.Items.Add(respas[6]);
-                        comboBox_typedev.Items.Add(respas[7]);
-                        comboBox_typedev.Items.Add(respas[8]);
+                        comboBox_typedev.Items.Add(maslang[3]);
+                        comboBox_typedev.Items.Add(maslang[4]);
+                        comboBox_typedev.Items.Add(maslang[5]);
+                        comboBox_typedev.Items.Add(maslang[6]);
+                        comboBox_typedev.Items.Add(maslang[7]);
+                        comboBox_typedev.Items.Add(maslang[8]);
                         comboBox_typedev.SelectedIndex = 0;
                     }
                     else
                     {
                         comboBox_typedev.Items.Clear();
-                        comboBox_typedev.Items.Add(respas[2]);
-                        comboBox_typedev.Items.Add(respas[4]);
-                        comboBox_typedev.Items.Add(respas[5]);
-                        comboBox_typedev.Items.Add(respas[6]);
-                        comboBox_typedev.Items.Add(respas[7]);
-                        comboBox_typedev.Items.Add(respas[8]);
+                        comboBox_typedev.Items.Add(maslang[2]);
+                        comboBox_typedev.Items.Add(maslang[4]);
+                        comboBox_typedev.Items.Add(maslang[5]);
+                        comboBox_typedev.Items.Add(maslang[6]);
+                        comboBox_typedev.Items.Add(maslang[7]);
+                        comboBox_typedev.Items.Add(maslang[8]);
                         comboBox_typedev.SelectedIndex = 0;
                     }
                     comboBox_typedev.Visible = true;
@@ -666,15 +666,15 @@ namespace FlashHex2
 
             if (stopping == 1)
             {
-                button_stop.Text = respas[1];
+                button_stop.Text = maslang[1];
             }
         }
 
         private void ShowInfo()
         {
-            TimeSpan thisresult = DateTime.Now - start;
+            TimeSpan elapsed = DateTime.Now - start;
 
-            double secf = thisresult.TotalSeconds;
+            double secf = elapsed.TotalSeconds;
             double speed = stateetap / secf;
             if (speed > 0)
             {
@@ -878,13 +878,13 @@ namespace FlashHex2
                 string offset2_str = thisline.Substring(5, 2);
                 byte offsetb = Convert.ToByte(offset_str, 16);
                 byte offset2b = Convert.ToByte(offset2_str, 16);
-                string numpacket_str = thisline.Substring(7, 2);
-                byte numberpacket = Convert.ToByte(numpacket_str, 16);
+                string recordtype_str = thisline.Substring(7, 2);
+                byte recordtype = Convert.ToByte(recordtype_str, 16);
 
                 key_adress = BitConverter.ToInt16(new byte[2] { offset2b, offsetb }, 0);
                 key_offset = key_adress;
 
-                switch (numberpacket)
+                switch (recordtype)
                 {
                     case 0:         //Пакет данных
                         {
@@ -908,15 +908,15 @@ namespace FlashHex2
                                     mp[4] = 0x04;
                                 }
 
-                                byte[] valc = BitConverter.GetBytes(key_offset);
-                                mp[5] = valc[1];
-                                mp[6] = valc[0];
+                                byte[] offset_bytes = BitConverter.GetBytes(key_offset);
+                                mp[5] = offset_bytes[1];
+                                mp[6] = offset_bytes[0];
 
-                                string valb_s = "";
+                                string databyte_str = "";
                                 try
                                 {
-                                    valb_s = datastr.Substring(9 + j * 2, 2);
-                                    mp[7] = Convert.ToByte(valb_s, 16);
+                                    databyte_str = datastr.Substring(9 + j * 2, 2);
+                                    mp[7] = Convert.ToByte(databyte_str, 16);
                                 }
                                 catch (Exception)
                                 {
@@ -925,8 +925,8 @@ namespace FlashHex2
 
                                 try
                                 {
-                                    valb_s = datastr.Substring(9 + j * 2 + 2, 2);
-                                    mp[8] = Convert.ToByte(valb_s, 16);
+                                    databyte_str = datastr.Substring(9 + j * 2 + 2, 2);
+                                    mp[8] = Convert.ToByte(databyte_str, 16);
                                 }
                                 catch (Exception)
                                 {
@@ -935,8 +935,8 @@ namespace FlashHex2
 
                                 try
                                 {
-                                    valb_s = datastr.Substring(9 + j * 2 + 4, 2);
-                                    mp[9] = Convert.ToByte(valb_s, 16);
+                                    databyte_str = datastr.Substring(9 + j * 2 + 4, 2);
+                                    mp[9] = Convert.ToByte(databyte_str, 16);
                                 }
                                 catch (Exception)
                                 {
@@ -945,8 +945,8 @@ namespace FlashHex2
 
                                 try
                                 {
-                                    valb_s = datastr.Substring(9 + j * 2 + 6, 2);
-                                    mp[10] = Convert.ToByte(valb_s, 16);
+                                    databyte_str = datastr.Substring(9 + j * 2 + 6, 2);
+                                    mp[10] = Convert.ToByte(databyte_str, 16);
                                 }
                                 catch (Exception)
                                 {
@@ -978,10 +978,10 @@ namespace FlashHex2
             string[] masforwr = new string[MasPacket.Count];
             for (int i = 0; i < MasPacket.Count; i++)
             {
-                byte[] num = MasPacket[i] as byte[];
-                for (int j = 0; j < num.Length; j++)
+                byte[] thisp = MasPacket[i] as byte[];
+                for (int j = 0; j < thisp.Length; j++)
                 {
-                    masforwr[i] += num[j].ToString("X") + " ";
+                    masforwr[i] += thisp[j].ToString("X") + " ";
                 }
             }
             System.IO.File.WriteAllLines("on.txt", masforwr);
@@ -1085,40 +1085,40 @@ namespace FlashHex2
                 countp++;
                 CurrTr.Opros_to(datar); //функция отправки данных
 
-                byte[] datameasure;
-                datameasure = CurrTr.Opros_From();
+                byte[] reply;
+                reply = CurrTr.Opros_From();
               
-                int is_ok_read = 0;
+                int matched = 0;
                 int is_first = 1;
-                int is_ok_readread = 1;
+                int is_match = 1;
 
                 //функция проверки всего пришедшего
-                if (datameasure != null)
+                if (reply != null)
                 {
-                    int dopcounter = 0;
+                    int skipped = 0;
                     for (int lj = 0; lj < datar.Length; lj++)
                     {
-                        if (datameasure[lj] == 0xff && is_first == 1)
+                        if (reply[lj] == 0xff && is_first == 1)
                         {
-                            dopcounter++;
+                            skipped++;
                             continue;
                         }
-                        if (datameasure[is_ok_read + dopcounter] != datar[is_ok_read])
+                        if (reply[matched + skipped] != datar[matched])
                         {
-                            is_ok_readread = 0;
+                            is_match = 0;
                             break;
                         }
-                        is_ok_read++;
+                        matched++;
                         is_first = 0;
                     }
                 }
                 else
                 {
                     counttmz++;
-                    is_ok_readread = 0;
+                    is_match = 0;
                 }
 
-                if (is_ok_readread == 1)   //если прочитали нормальный пакет, то останавливаем попытки
+                if (is_match == 1)   //если прочитали нормальный пакет, то останавливаем попытки
                 {
                     is_ok = 1;
                     break;
@@ -1140,57 +1140,57 @@ namespace FlashHex2
                 countp++;
                 CurrTr.Opros_to(datar);                     //функция отправки БОЛЬШОГО пакета данных в большом пакете - в конце время задержки
 
-                byte[] datameasure;
-                datameasure = CurrTr.Opros_FromStart();     //читаем ответ на пакет
+                byte[] reply;
+                reply = CurrTr.Opros_FromStart();           //читаем ответ на пакет
               
-                int is_ok_read = 0;                         //следующий бай за данными, которые надо проверить
+                int matched = 0;                            //следующий бай за данными, которые надо проверить
                 int is_first = 1;
-                int is_ok_readread = 1;                     //сообщает об успешной проверки всего пакета
+                int is_match = 1;                           //сообщает об успешной проверки всего пакета
 
 
 
-                if (datameasure != null)
+                if (reply != null)
                 {
-                    int dopcounter = 0;
+                    int skipped = 0;
                     for (int lj = 0; lj < datar.Length; lj++)
                     {
-                        if (datameasure[lj] == 0xff && is_first == 1)
+                        if (reply[lj] == 0xff && is_first == 1)
                         {
-                            dopcounter++;
+                            skipped++;
                             continue;
                         }
-                        if (is_ok_read < 2)
+                        if (matched < 2)
                         {
-                            if (datameasure[is_ok_read + dopcounter] != datar[is_ok_read])
+                            if (reply[matched + skipped] != datar[matched])
                             {
-                                is_ok_readread = 0;
+                                is_match = 0;
                                 break;
                             }
                         }
                         else
                         {
-                            if (is_ok_read + 2 >= datar.Length)
+                            if (matched + 2 >= datar.Length)
                             {
                                 break;
                             }
-                            if (datameasure[is_ok_read + dopcounter] != datar[is_ok_read + 2])
+                            if (reply[matched + skipped] != datar[matched + 2])
                             {
-                                is_ok_readread = 0;
+                                is_match = 0;
                                 break;
                             }
                         }
-                        is_ok_read++;
+                        matched++;
                         is_first = 0;
                     }
                 }
                 else
                 {
                     counttmz++;
-                    is_ok_readread = 0;
+                    is_match = 0;
                 }
 
 
-                if (is_ok_readread == 1)   //если прочитали нормальный пакет, то останавливаем попытки
+                if (is_match == 1)   //если прочитали нормальный пакет, то останавливаем попытки
                 {
                     is_ok = 1;
                     break;
@@ -1217,8 +1217,8 @@ namespace FlashHex2
             {
                 countp++;
                 CurrTr.Opros_to(masbytes);                     //функция отправки БОЛЬШОГО пакета данных в большом пакете - в конце время задержки
-                byte[] datameasure;
-                datameasure = CurrTr.Opros_FromBigPack();     //читаем ответ на пакет
+                byte[] reply;
+                reply = CurrTr.Opros_FromBigPack();            //читаем ответ на пакет
                 
                 if (stopping == 1)
                 {
@@ -1226,24 +1226,24 @@ namespace FlashHex2
                     return -3;
                 }
                 int is_first = 1;
-                int is_ok_readread = 1;                         //сообщает об успешной проверки всего пакета
+                int is_match = 1;                              //сообщает об успешной проверки всего пакета
 
                 //функция проверки всего пришедшего
-                if (datameasure != null)
+                if (reply != null)
                 {
-                    int dopcounter = 0;
-                    for (int lj = 0; lj < datameasure.Length; lj++)
+                    int skipped = 0;
+                    for (int lj = 0; lj < reply.Length; lj++)
                     {
-                        if (datameasure[lj] == 0xff && is_first == 1)
+                        if (reply[lj] == 0xff && is_first == 1)
                         {
-                            dopcounter++;
+                            skipped++;
                             continue;
                         }
-                        if (datameasure[dopcounter] == 0x1B && datameasure[dopcounter + 1] == 0x53 && datameasure[dopcounter + 2] == 0x00 && datameasure[dopcounter + 3] == 0x00 && datameasure[dopcounter + 4] == 0x04 && datameasure[dopcounter + 5] == masbytes[7])
+                        if (reply[skipped] == 0x1B && reply[skipped + 1] == 0x53 && reply[skipped + 2] == 0x00 && reply[skipped + 3] == 0x00 && reply[skipped + 4] == 0x04 && reply[skipped + 5] == masbytes[7])
                         {
                             break;
                         }
-                        is_ok_readread = 0;
+                        is_match = 0;
                         break;
 
                     }
@@ -1252,11 +1252,11 @@ namespace FlashHex2
                 else
                 {
                     counttmz++;
-                    is_ok_readread = 0;
+                    is_match = 0;
                 }
 
 
-                if (is_ok_readread == 1)   //если прочитали нормальный пакет, то останавливаем попытки
+                if (is_match == 1)   //если прочитали нормальный пакет, то останавливаем попытки
                 {
                     is_ok = 1;
                     break;
@@ -1281,27 +1281,27 @@ namespace FlashHex2
             CurrTr.ComPort.DiscardInBuffer();
             CurrTr.ComPort.DiscardOutBuffer();
             //ВСПОМОГАТЕЛЬНЫЙ НАЧАЛЬНЫЙ ПАКЕТ
-            byte[] simpackzero = new byte[14];
-            simpackzero[0] = 0x1b;
-            simpackzero[1] = 0x53;
-            simpackzero[2] = 0x00;
-            simpackzero[3] = 0x00;
-            simpackzero[4] = 0x03;
-            simpackzero[5] = 0x00;
-            simpackzero[6] = 0x00;
-            simpackzero[7] = 0x00;
-            simpackzero[8] = 0x00;
-            simpackzero[9] = 0x00;
-            simpackzero[10] = 0x00;
-            simpackzero[11] = 0x00;
-            simpackzero[12] = 0x1B;
-            simpackzero[13] = 0x45;
-            int startinswtp = OprosOnePacket(simpackzero, 1);
-            if (startinswtp < 0)
+            byte[] startpack = new byte[14];
+            startpack[0] = 0x1b;
+            startpack[1] = 0x53;
+            startpack[2] = 0x00;
+            startpack[3] = 0x00;
+            startpack[4] = 0x03;
+            startpack[5] = 0x00;
+            startpack[6] = 0x00;
+            startpack[7] = 0x00;
+            startpack[8] = 0x00;
+            startpack[9] = 0x00;
+            startpack[10] = 0x00;
+            startpack[11] = 0x00;
+            startpack[12] = 0x1B;
+            startpack[13] = 0x45;
+            int resstart = OprosOnePacket(startpack, 1);
+            if (resstart < 0)
             {
-                startinswtp = OprosOnePacket(simpackzero,1);
+                resstart = OprosOnePacket(startpack,1);
             }
-            if (startinswtp < 0)
+            if (resstart < 0)
             {
                 state = 5;
                 label_info.Invoke(MethodShowInfo);
@@ -1352,28 +1352,28 @@ namespace FlashHex2
             }             
 
             //ВСПОМОГАТЕЛЬНЫЙ КОНЕЧНЫЙ ПАКЕТ
-            byte[] simpackzero2 = new byte[14];
-            simpackzero2[0] = 0x1b;
-            simpackzero2[1] = 0x53;
-            simpackzero2[2] = 0x00;
-            simpackzero2[3] = 0x00;
-            simpackzero2[4] = 0x14;
-            simpackzero2[5] = 0x00;
-            simpackzero2[6] = 0x00;
-            simpackzero2[7] = 0x00;
-            simpackzero2[8] = 0x00;
-            simpackzero2[9] = 0x00;
-            simpackzero2[10] = 0x00;
-            simpackzero2[11] = 0x00;
-            simpackzero2[12] = 0x1B;
-            simpackzero2[13] = 0x45;
-            int stopsazok = OprosOnePacket(simpackzero2);
-            if (stopsazok < 0)
+            byte[] endpack = new byte[14];
+            endpack[0] = 0x1b;
+            endpack[1] = 0x53;
+            endpack[2] = 0x00;
+            endpack[3] = 0x00;
+            endpack[4] = 0x14;
+            endpack[5] = 0x00;
+            endpack[6] = 0x00;
+            endpack[7] = 0x00;
+            endpack[8] = 0x00;
+            endpack[9] = 0x00;
+            endpack[10] = 0x00;
+            endpack[11] = 0x00;
+            endpack[12] = 0x1B;
+            endpack[13] = 0x45;
+            int resfinish = OprosOnePacket(endpack);
+            if (resfinish < 0)
             {
-                stopsazok = OprosOnePacket(simpackzero2);
+                resfinish = OprosOnePacket(endpack);
             }
 
-            if (stopsazok >= 0)   //то есть запись завершна успешно, а ошибка произошла на предыдущем этапе
+            if (resfinish >= 0)   //то есть запись завершна успешно, а ошибка произошла на предыдущем этапе
             {
                 state = 7;
                 label_info.Invoke(MethodShowInfo);
@@ -1465,30 +1465,30 @@ namespace FlashHex2
             {
                 //программа неоригинальная, сообщаем об этом программатору
 
-                byte[] simpackzero2 = new byte[16];         //обработка закончена
-                simpackzero2[0] = 0x1b;
-                simpackzero2[1] = 0x53;
-                simpackzero2[2] = 0x00;
-                simpackzero2[3] = 0x0e;
-                simpackzero2[4] = 0x00;
-                simpackzero2[5] = 0x00;
-                simpackzero2[6] = 0x14;
-                simpackzero2[7] = 0x00;
-                simpackzero2[8] = 0x00;
-                simpackzero2[9] = 0x00;
-                simpackzero2[10] = 0x00;
-                simpackzero2[11] = 0x00;
-                simpackzero2[12] = 0x00;
-                simpackzero2[13] = 0x00;
-                simpackzero2[14] = 0x1B;
-                simpackzero2[15] = 0x45;
-                int stopsazok = OprosOnePacket(simpackzero2, 1);
-                if (stopsazok < 0)
+                byte[] endpack = new byte[16];         //обработка закончена
+                endpack[0] = 0x1b;
+                endpack[1] = 0x53;
+                endpack[2] = 0x00;
+                endpack[3] = 0x0e;
+                endpack[4] = 0x00;
+                endpack[5] = 0x00;
+                endpack[6] = 0x14;
+                endpack[7] = 0x00;
+                endpack[8] = 0x00;
+                endpack[9] = 0x00;
+                endpack[10] = 0x00;
+                endpack[11] = 0x00;
+                endpack[12] = 0x00;
+                endpack[13] = 0x00;
+                endpack[14] = 0x1B;
+                endpack[15] = 0x45;
+                int resfinish = OprosOnePacket(endpack, 1);
+                if (resfinish < 0)
                 {
-                    stopsazok = OprosOnePacket(simpackzero2, 1);
+                    resfinish = OprosOnePacket(endpack, 1);
                 }
 
-                if (stopsazok >= 0)   //то есть запись завершна успешно, а ошибка произошла на предыдущем этапе
+                if (resfinish >= 0)   //то есть запись завершна успешно, а ошибка произошла на предыдущем этапе
                 {
                     state = 7;
                     label_info.Invoke(MethodShowInfo);
@@ -1497,29 +1497,29 @@ namespace FlashHex2
             else
             {
                 //программа оригинальная, сообщаем об этом программатору
-                byte[] simpackzero2 = new byte[16];         //обработка закончена
-                simpackzero2[0] = 0x1b;
-                simpackzero2[1] = 0x53;
-                simpackzero2[2] = 0x00;
-                simpackzero2[3] = 0x0e;
-                simpackzero2[4] = 0x00;
-                simpackzero2[5] = 0x00;
-                simpackzero2[6] = 0x15;
-                simpackzero2[7] = 0x00;
-                simpackzero2[8] = 0x00;
-                simpackzero2[9] = 0x00;
-                simpackzero2[10] = 0x00;
-                simpackzero2[11] = 0x00;
-                simpackzero2[12] = 0x00;
-                simpackzero2[13] = 0x00;
-                simpackzero2[14] = 0x1B;
-                simpackzero2[15] = 0x45;
-                int stopsazok = OprosOnePacket(simpackzero2, 1);
-                if (stopsazok < 0)
+                byte[] endpack = new byte[16];         //обработка закончена
+                endpack[0] = 0x1b;
+                endpack[1] = 0x53;
+                endpack[2] = 0x00;
+                endpack[3] = 0x0e;
+                endpack[4] = 0x00;
+                endpack[5] = 0x00;
+                endpack[6] = 0x15;
+                endpack[7] = 0x00;
+                endpack[8] = 0x00;
+                endpack[9] = 0x00;
+                endpack[10] = 0x00;
+                endpack[11] = 0x00;
+                endpack[12] = 0x00;
+                endpack[13] = 0x00;
+                endpack[14] = 0x1B;
+                endpack[15] = 0x45;
+                int resfinish = OprosOnePacket(endpack, 1);
+                if (resfinish < 0)
                 {
-                    stopsazok = OprosOnePacket(simpackzero2, 1);
+                    resfinish = OprosOnePacket(endpack, 1);
                 }
-                if (stopsazok >= 0)   //то есть запись завершна успешно, а ошибка произошла на предыдущем этапе
+                if (resfinish >= 0)   //то есть запись завершна успешно, а ошибка произошла на предыдущем этапе
                 {
                     state = 7;
                     label_info.Invoke(MethodShowInfo);
@@ -1545,29 +1545,29 @@ namespace FlashHex2
         /// <returns></returns>
         public int OprosToStop()
         {
-            byte[] simpackzero = new byte[16]; //пакет остановки
-            simpackzero[0] = 0x1b;
-            simpackzero[1] = 0x53;
-            simpackzero[2] = 0x00;
-            simpackzero[3] = 0x0e;
-            simpackzero[4] = 0x00;
-            simpackzero[5] = 0x00;
-            simpackzero[6] = 0x15;
-            simpackzero[7] = 0x00;
-            simpackzero[8] = 0x00;
-            simpackzero[9] = 0x00;
-            simpackzero[10] = 0x00;
-            simpackzero[11] = 0x00;
-            simpackzero[12] = 0x00;
-            simpackzero[13] = 0x00;
-            simpackzero[14] = 0x1B;
-            simpackzero[15] = 0x45;
-            int stopsazok = OprosOnePacket(simpackzero, 1);
-            if (stopsazok < 0)
+            byte[] stoppack = new byte[16]; //пакет остановки
+            stoppack[0] = 0x1b;
+            stoppack[1] = 0x53;
+            stoppack[2] = 0x00;
+            stoppack[3] = 0x0e;
+            stoppack[4] = 0x00;
+            stoppack[5] = 0x00;
+            stoppack[6] = 0x15;
+            stoppack[7] = 0x00;
+            stoppack[8] = 0x00;
+            stoppack[9] = 0x00;
+            stoppack[10] = 0x00;
+            stoppack[11] = 0x00;
+            stoppack[12] = 0x00;
+            stoppack[13] = 0x00;
+            stoppack[14] = 0x1B;
+            stoppack[15] = 0x45;
+            int resstop = OprosOnePacket(stoppack, 1);
+            if (resstop < 0)
             {
-                stopsazok = OprosOnePacket(simpackzero, 1);
+                resstop = OprosOnePacket(stoppack, 1);
             }
-            if (stopsazok >= 0)
+            if (resstop >= 0)
             {
                 stopstate =1;
                 return 0;
@@ -1588,12 +1588,12 @@ namespace FlashHex2
             }
 
             comport_number = -1;
-            string sfsf = (string)comboBox_comport.SelectedItem;
+            string selected_port = (string)comboBox_comport.SelectedItem;
             try
             {
-                if (sfsf.Contains("COM"))
+                if (selected_port.Contains("COM"))
                 {
-                    comport_number = Convert.ToInt32(sfsf.Replace("COM", ""));
+                    comport_number = Convert.ToInt32(selected_port.Replace("COM", ""));
                 }
                 else
                 {
@@ -1607,18 +1607,18 @@ namespace FlashHex2
 
             if (comboBox_comport.Items.Count == 0)
             {
-                string[] respas = new string[2];
+                string[] maslang = new string[2];
                 if (LangConf.trueload == 1)
                 {
-                    respas[0] = LangConf.LanguageBase["mb1"] as string;
-                    respas[1] = LangConf.LanguageBase["mb2"] as string;
+                    maslang[0] = LangConf.LanguageBase["mb1"] as string;
+                    maslang[1] = LangConf.LanguageBase["mb2"] as string;
                 }
                 else
                 {
-                    respas[0] = "Устройств не обнаружено";
-                    respas[1] = "Нельзя запустить";
+                    maslang[0] = "Устройств не обнаружено";
+                    maslang[1] = "Нельзя запустить";
                 }
-                MessageBox.Show(respas[0], respas[1],
+                MessageBox.Show(maslang[0], maslang[1],
                                     MessageBoxButtons.OK,
                                      MessageBoxIcon.Warning);
                 return;
@@ -1669,14 +1669,14 @@ namespace FlashHex2
             webRequest.UserAgent = "Mozilla/5.0 (Windows; U; Windows NT 5.1; en-US) AppleWebKit/534.13 (KHTML, like Gecko) Chrome/9.0.597.84 Safari/534.13";
             webRequest.Timeout = 120000; //максимальное время обработки - 2 минут
 
-            Encoding utf;
+            Encoding encoding;
             if (encod == 0)
             {
-                utf = Encoding.GetEncoding(1251);
+                encoding = Encoding.GetEncoding(1251);
             }
             else
             {
-                utf = Encoding.UTF8;
+                encoding = Encoding.UTF8;
             }
 
             HttpWebResponse httpResponse;
@@ -1689,7 +1689,7 @@ namespace FlashHex2
                 return "";
             }
 
-            StreamReader responseReader = new StreamReader(httpResponse.GetResponseStream(), utf);
+            StreamReader responseReader = new StreamReader(httpResponse.GetResponseStream(), encoding);
             string pageSource = "";
             try
             {
@@ -1715,9 +1715,9 @@ namespace FlashHex2
                     return new string[1] { "deactivation" };
                 }
 
-                string[] mvh = potok.Split(new string[1] { "+++" }, StringSplitOptions.RemoveEmptyEntries);
-                string[] mvh1 = mvh[1].Split(new string[1] { "<br>" }, StringSplitOptions.RemoveEmptyEntries);
-                return mvh1;
+                string[] parts = potok.Split(new string[1] { "+++" }, StringSplitOptions.RemoveEmptyEntries);
+                string[] records = parts[1].Split(new string[1] { "<br>" }, StringSplitOptions.RemoveEmptyEntries);
+                return records;
 
             }
             catch (Exception)
@@ -1900,8 +1900,8 @@ namespace FlashHex2
 
             //----------------------------------
             //проверяем валидирован ли программатор?
-            int valda = GetDataFromServer(serial_control);
-            if (valda == 0)
+            int resactive = GetDataFromServer(serial_control);
+            if (resactive == 0)
             {
                 OprosToStop();
                 is_enable = 1;
@@ -2204,10 +2204,10 @@ namespace FlashHex2
 
             stopping = 1;
             button_stop.Invoke(MethodStepManipul);
-            DateTime frf = DateTime.Now;
+            DateTime wait_start = DateTime.Now;
             while (stopping < 2)
             {
-                if ((DateTime.Now - frf).TotalSeconds > 10) //жёстко ждём результат прошивки 10 секунд, если не дождались, то принудительно останавливаем
+                if ((DateTime.Now - wait_start).TotalSeconds > 10) //жёстко ждём результат прошивки 10 секунд, если не дождались, то принудительно останавливаем
                 {
                     stopping = 2; //отправляем окончательно на остановку
                     break;  //зависли окончательно
@@ -2229,11 +2229,11 @@ namespace FlashHex2
                     is_access_stop = 0;
                 }
 
-                int opr_s = -1;
+                int resstop = -1;
                 if (is_access_stop == 1)
                 {
-                    opr_s = OprosToStop();
-                    if (opr_s < 0)
+                    resstop = OprosToStop();
+                    if (resstop < 0)
                     {
                         state = 15;
                     }
@@ -2288,31 +2288,31 @@ namespace FlashHex2
 
         public int StartProcessD()
         {
-            byte[] simpackzero = new byte[16];
-            simpackzero[0] = 0x1b;
-            simpackzero[1] = 0x53;
-            simpackzero[2] = 0x00;
-            simpackzero[3] = 0x0e;
-            simpackzero[4] = 0x00;
-            simpackzero[5] = 0x00;
-            simpackzero[6] = 0x03;
-            simpackzero[7] = 0x00;
-            simpackzero[8] = 0x00;
-            simpackzero[9] = 0x00;
+            byte[] startpack = new byte[16];
+            startpack[0] = 0x1b;
+            startpack[1] = 0x53;
+            startpack[2] = 0x00;
+            startpack[3] = 0x0e;
+            startpack[4] = 0x00;
+            startpack[5] = 0x00;
+            startpack[6] = 0x03;
+            startpack[7] = 0x00;
+            startpack[8] = 0x00;
+            startpack[9] = 0x00;
 
-            simpackzero[10] = 0x00;
-            simpackzero[11] = 0x00;
-            simpackzero[12] = 0x00;
-            simpackzero[13] = 0x00;
+            startpack[10] = 0x00;
+            startpack[11] = 0x00;
+            startpack[12] = 0x00;
+            startpack[13] = 0x00;
 
-            simpackzero[14] = 0x1B;
-            simpackzero[15] = 0x45;
-            int startinswtp = OprosOnePacket(simpackzero,1);
-            if (startinswtp < 0)
+            startpack[14] = 0x1B;
+            startpack[15] = 0x45;
+            int resstart = OprosOnePacket(startpack,1);
+            if (resstart < 0)
             {
-                startinswtp = OprosOnePacket(simpackzero,1);
+                resstart = OprosOnePacket(startpack,1);
             }
-            if (startinswtp < 0)
+            if (resstart < 0)
             {
                 state=5;
                 label_info.Invoke(MethodShowInfo);
@@ -2324,34 +2324,34 @@ namespace FlashHex2
         public int GetSerialController()
         {
             int serial_d = 0;
-            byte[] packit2 = new byte[7];
-            packit2[0] = 0x1b;
-            packit2[1] = 0x53;
-            packit2[2] = 0x00;
-            packit2[3] = 0x05;
-            packit2[4] = 0x00;
-            packit2[5] = 0x00;
-            packit2[6] = 0x08;
+            byte[] packet = new byte[7];
+            packet[0] = 0x1b;
+            packet[1] = 0x53;
+            packet[2] = 0x00;
+            packet[3] = 0x05;
+            packet[4] = 0x00;
+            packet[5] = 0x00;
+            packet[6] = 0x08;
 
-            int popz2 = CurrTr.Opros_to(packit2); //отправляем пакет в программатор, чтобы он дал нам серийный
-            if (popz2 < 0)
+            int sent = CurrTr.Opros_to(packet); //отправляем пакет в программатор, чтобы он дал нам серийный
+            if (sent < 0)
             {
                 return -1;
             }
 
-            byte[] ttwar = CurrTr.Opros_FromByteFl(10, 5000);
-            if (ttwar == null)
+            byte[] reply = CurrTr.Opros_FromByteFl(10, 5000);
+            if (reply == null)
             {
                 return -1;
             }
 
-            if (ttwar[0] == 0x1B && ttwar[1] == 0x53 && ttwar[2] == 0x00 && ttwar[3] == 0x00 && ttwar[4] == 0x08)//пришёл серийный
+            if (reply[0] == 0x1B && reply[1] == 0x53 && reply[2] == 0x00 && reply[3] == 0x00 && reply[4] == 0x08)//пришёл серийный
             {
-                byte[] serial_dev = new byte[4];
-                serial_dev[0] = ttwar[5];
-                serial_dev[1] = ttwar[6];
-                serial_dev[2] = ttwar[7];
-                serial_d = BitConverter.ToInt32(serial_dev, 0);
+                byte[] serial_bytes = new byte[4];
+                serial_bytes[0] = reply[5];
+                serial_bytes[1] = reply[6];
+                serial_bytes[2] = reply[7];
+                serial_d = BitConverter.ToInt32(serial_bytes, 0);
             }
             else
             {
@@ -2383,20 +2383,20 @@ namespace FlashHex2
         private void MainForm_FormClosed(object sender, FormClosedEventArgs e)
         {
 
-            string[] respas=new string[4];
+            string[] maslang=new string[4];
             if (LangConf.trueload == 1)
             {
-                respas[0] = LangConf.LanguageBase["mb3"] as string;
-                respas[1] = LangConf.LanguageBase["mb4"] as string;
-                respas[2] = LangConf.LanguageBase["mb5"] as string;
-                respas[3] = LangConf.LanguageBase["mb4"] as string;
+                maslang[0] = LangConf.LanguageBase["mb3"] as string;
+                maslang[1] = LangConf.LanguageBase["mb4"] as string;
+                maslang[2] = LangConf.LanguageBase["mb5"] as string;
+                maslang[3] = LangConf.LanguageBase["mb4"] as string;
             }
             else
             {
-                respas[0] = "Всё успешно остановлено";
-                respas[1] = "Выход";
-                respas[2] = "Всё остановлено";
-                respas[3] = "Выход";
+                maslang[0] = "Всё успешно остановлено";
+                maslang[1] = "Выход";
+                maslang[2] = "Всё остановлено";
+                maslang[3] = "Выход";
             }
 
             if (bigstep == 3 && step3_state == 1)
@@ -2411,12 +2411,12 @@ namespace FlashHex2
 
             if (stopping > 0)
             {
-                DateTime fg1 = DateTime.Now;
+                DateTime wait_start = DateTime.Now;
 
                 while (bigstep > -1)
                 {
-                    TimeSpan gg = DateTime.Now - fg1;
-                    if (gg.TotalSeconds > 10)
+                    TimeSpan waited = DateTime.Now - wait_start;
+                    if (waited.TotalSeconds > 10)
                     {
                         break;
                     }
@@ -2428,11 +2428,11 @@ namespace FlashHex2
                 {
                     if (state != 15)
                     {
-                        MessageBox.Show(respas[0], respas[3], MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        MessageBox.Show(maslang[0], maslang[3], MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }
                     else
                     {
-                        MessageBox.Show(respas[2], respas[3], MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        MessageBox.Show(maslang[2], maslang[3], MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }
 
                 }
@@ -2445,11 +2445,11 @@ namespace FlashHex2
             StopThread.SetApartmentState(ApartmentState.STA);
             StopThread.Start();
 
-            DateTime fg2 = DateTime.Now;
+            DateTime stop_start = DateTime.Now;
             while (bigstep > -1)
             {
-                TimeSpan gg = DateTime.Now - fg2;
-                if (gg.TotalSeconds > 10)
+                TimeSpan waited = DateTime.Now - stop_start;
+                if (waited.TotalSeconds > 10)
                 {
                     break;
                 }
@@ -2460,11 +2460,11 @@ namespace FlashHex2
             {
                 if (state != 15)
                 {
-                    MessageBox.Show(respas[0], respas[3], MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show(maslang[0], maslang[3], MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
                 else
                 {
-                    MessageBox.Show(respas[2], respas[3], MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show(maslang[2], maslang[3], MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
 
             }
@@ -2474,40 +2474,40 @@ namespace FlashHex2
         public int SetSerialDevice(int serial_n)
         {
             int serial_d = 0;
-            byte[] mma1 = BitConverter.GetBytes(serial_n);
+            byte[] serial_bytes = BitConverter.GetBytes(serial_n);
 
-            byte[] packit2 = new byte[10];
-            packit2[0] = 0x1b;
-            packit2[1] = 0x53;
-            packit2[2] = 0x00;
-            packit2[3] = 0x08;
-            packit2[4] = 0x00;
-            packit2[5] = 0x00;
-            packit2[6] = 0x0A;
-            packit2[7] = mma1[2];
-            packit2[8] = mma1[1];
-            packit2[9] = mma1[0];
+            byte[] packet = new byte[10];
+            packet[0] = 0x1b;
+            packet[1] = 0x53;
+            packet[2] = 0x00;
+            packet[3] = 0x08;
+            packet[4] = 0x00;
+            packet[5] = 0x00;
+            packet[6] = 0x0A;
+            packet[7] = serial_bytes[2];
+            packet[8] = serial_bytes[1];
+            packet[9] = serial_bytes[0];
 
-            int popz2 = CurrTr.Opros_to(packit2); //отправляем пакет в программатор, чтобы он запомнил серийный
-            if (popz2 < 0)
+            int sent = CurrTr.Opros_to(packet); //отправляем пакет в программатор, чтобы он запомнил серийный
+            if (sent < 0)
             {
                 return -1;
             }
 
-            byte[] ttwar = CurrTr.Opros_FromByteFl(10, 1000);
-            if (ttwar == null)
+            byte[] reply = CurrTr.Opros_FromByteFl(10, 1000);
+            if (reply == null)
             {
                 return -1;
             }
 
 
-            if (ttwar[0] == 0x1B && ttwar[1] == 0x53 && ttwar[2] == 0x00 && ttwar[3] == 0x00 && ttwar[4] == 0x0A && ttwar[5] == mma1[2] && ttwar[6] == mma1[1] && ttwar[7] == mma1[0])//пришёл серийный
+            if (reply[0] == 0x1B && reply[1] == 0x53 && reply[2] == 0x00 && reply[3] == 0x00 && reply[4] == 0x0A && reply[5] == serial_bytes[2] && reply[6] == serial_bytes[1] && reply[7] == serial_bytes[0])//пришёл серийный
             {
-                byte[] serial_dev = new byte[4];
-                serial_dev[0] = ttwar[5];
-                serial_dev[1] = ttwar[6];
-                serial_dev[2] = ttwar[7];
-                serial_d = BitConverter.ToInt32(serial_dev, 0);
+                byte[] echo_bytes = new byte[4];
+                echo_bytes[0] = reply[5];
+                echo_bytes[1] = reply[6];
+                echo_bytes[2] = reply[7];
+                serial_d = BitConverter.ToInt32(echo_bytes, 0);
             }
             else
             {
@@ -2519,53 +2519,53 @@ namespace FlashHex2
 
         private void button_GetSerialDevice_Click(object sender, EventArgs e)
         {
-            string[] respas=new string[19];
+            string[] maslang=new string[19];
             if (LangConf.trueload == 1)
             {
-                respas[0] = LangConf.LanguageBase["GetSerialDevice0"] as string;
-                respas[1]=LangConf.LanguageBase["GetSerialDevice1"] as string;
-                respas[2] = LangConf.LanguageBase["GetSerialDevice2" ] as string;
-                respas[3]=LangConf.LanguageBase["GetSerialDevice3" ] as string;
-                respas[4] =LangConf.LanguageBase["GetSerialDevice4"] as string;
-                respas[5]=LangConf.LanguageBase["error"] as string;
-                respas[6]=LangConf.LanguageBase["GetSerialDevice6"] as string;
-                respas[7]=LangConf.LanguageBase["error"] as string;
-                respas[8]=LangConf.LanguageBase["GetSerialDevice8"] as string;
-                respas[9]=LangConf.LanguageBase["error"] as string;
-                respas[10] = LangConf.LanguageBase["GetSerialDevice10"] as string;
-                respas[11] = LangConf.LanguageBase["error"] as string;
-                respas[12] = LangConf.LanguageBase["GetSerialDevice12"] as string;
-                respas[13] = LangConf.LanguageBase["error"] as string;
-                respas[14] = LangConf.LanguageBase["GetSerialDevice14"] as string;
-                respas[15] = LangConf.LanguageBase["GetSerialDevice15"] as string;
-                respas[16] = LangConf.LanguageBase["GetSerialDevice16"] as string;
+                maslang[0] = LangConf.LanguageBase["GetSerialDevice0"] as string;
+                maslang[1]=LangConf.LanguageBase["GetSerialDevice1"] as string;
+                maslang[2] = LangConf.LanguageBase["GetSerialDevice2" ] as string;
+                maslang[3]=LangConf.LanguageBase["GetSerialDevice3" ] as string;
+                maslang[4] =LangConf.LanguageBase["GetSerialDevice4"] as string;
+                maslang[5]=LangConf.LanguageBase["error"] as string;
+                maslang[6]=LangConf.LanguageBase["GetSerialDevice6"] as string;
+                maslang[7]=LangConf.LanguageBase["error"] as string;
+                maslang[8]=LangConf.LanguageBase["GetSerialDevice8"] as string;
+                maslang[9]=LangConf.LanguageBase["error"] as string;
+                maslang[10] = LangConf.LanguageBase["GetSerialDevice10"] as string;
+                maslang[11] = LangConf.LanguageBase["error"] as string;
+                maslang[12] = LangConf.LanguageBase["GetSerialDevice12"] as string;
+                maslang[13] = LangConf.LanguageBase["error"] as string;
+                maslang[14] = LangConf.LanguageBase["GetSerialDevice14"] as string;
+                maslang[15] = LangConf.LanguageBase["GetSerialDevice15"] as string;
+                maslang[16] = LangConf.LanguageBase["GetSerialDevice16"] as string;
             }
             else
             {
-                respas[0] = "Необходимо выбрать тип устройства, для которого запрашивается серийный номер";
-                respas[1] = "Нельзя запустить";
-                respas[2] = "Устройств не обнаружено";
-                respas[3] = "Нельзя запустить";
-                respas[4] = "Программатор не обнаружен";
-                respas[5]="Ошибка";
-                respas[6]="У вас нет прав производить данную операцию";
-                respas[7]="Ошибка";
-                respas[8]="Превышение диапазона";
-                respas[9]="Ошибка";
-                respas[10] = "Неудача операции";
-                respas[11] = "Ошибка";
-                respas[12] = "Серийник не установлен.";
-                respas[13] = "Ошибка";
-                respas[14] = "Серийник установлен во временное хранилище! Теперь следует прошить устройство.";
-                respas[15] = "Внимание";
-                respas[16] = "Серийник успешно установлен во временное хранилище! Теперь следует незамедлительно прошить нужное устройство. Осталось запросов серийного номера: ";
+                maslang[0] = "Необходимо выбрать тип устройства, для которого запрашивается серийный номер";
+                maslang[1] = "Нельзя запустить";
+                maslang[2] = "Устройств не обнаружено";
+                maslang[3] = "Нельзя запустить";
+                maslang[4] = "Программатор не обнаружен";
+                maslang[5]="Ошибка";
+                maslang[6]="У вас нет прав производить данную операцию";
+                maslang[7]="Ошибка";
+                maslang[8]="Превышение диапазона";
+                maslang[9]="Ошибка";
+                maslang[10] = "Неудача операции";
+                maslang[11] = "Ошибка";
+                maslang[12] = "Серийник не установлен.";
+                maslang[13] = "Ошибка";
+                maslang[14] = "Серийник установлен во временное хранилище! Теперь следует прошить устройство.";
+                maslang[15] = "Внимание";
+                maslang[16] = "Серийник успешно установлен во временное хранилище! Теперь следует незамедлительно прошить нужное устройство. Осталось запросов серийного номера: ";
             }
 
             label_infopsn.Text = "";
 
             if (comboBox_deviceGS.SelectedIndex == -1)
             {
-                MessageBox.Show(respas[0], respas[1],
+                MessageBox.Show(maslang[0], maslang[1],
                                      MessageBoxButtons.OK,
                                      MessageBoxIcon.Warning);
                 return;
@@ -2578,12 +2578,12 @@ namespace FlashHex2
             }
 
             comport_number = -1;
-            string sfsf = (string)comboBox_comport.SelectedItem;
+            string selected_port = (string)comboBox_comport.SelectedItem;
             try
             {
-                if (sfsf.Contains("COM"))
+                if (selected_port.Contains("COM"))
                 {
-                    comport_number = Convert.ToInt32(sfsf.Replace("COM", ""));
+                    comport_number = Convert.ToInt32(selected_port.Replace("COM", ""));
                 }
                 else
                 {
@@ -2597,7 +2597,7 @@ namespace FlashHex2
 
             if (comboBox_comport.Items.Count == 0)
             {
-                MessageBox.Show(respas[2], respas[3],
+                MessageBox.Show(maslang[2], maslang[3],
                                      MessageBoxButtons.OK,
                                      MessageBoxIcon.Warning);
                 return;
@@ -2631,7 +2631,7 @@ namespace FlashHex2
                     }
                 }
 
-                MessageBox.Show(respas[4], respas[5],
+                MessageBox.Show(maslang[4], maslang[5],
                                  MessageBoxButtons.OK,
                                  MessageBoxIcon.Error);
                 return;
@@ -2654,7 +2654,7 @@ namespace FlashHex2
                 {
                     if (serial_device_s.Contains("error-0"))
                     {
-                         MessageBox.Show(respas[6], respas[7],
+                         MessageBox.Show(maslang[6], maslang[7],
                                 MessageBoxButtons.OK,
                                 MessageBoxIcon.Error);
                          if (CurrTr.ComPort != null)
@@ -2668,7 +2668,7 @@ namespace FlashHex2
                     }
                     else if (serial_device_s.Contains("error-1"))
                     {
-                        MessageBox.Show(respas[8], respas[9],
+                        MessageBox.Show(maslang[8], maslang[9],
                                 MessageBoxButtons.OK,
                                 MessageBoxIcon.Error);
                         if (CurrTr.ComPort != null)
@@ -2690,7 +2690,7 @@ namespace FlashHex2
             
             if (serial_device == 0)
             {
-                MessageBox.Show(respas[10],respas[11],
+                MessageBox.Show(maslang[10],maslang[11],
                                 MessageBoxButtons.OK,
                                 MessageBoxIcon.Error);
                 if (CurrTr.ComPort != null)
@@ -2704,10 +2704,10 @@ namespace FlashHex2
                 return;
             }
 
-            int try2200 = SetSerialDevice(serial_device);
-            if (try2200 < 0)
+            int resserial = SetSerialDevice(serial_device);
+            if (resserial < 0)
             {
-                MessageBox.Show(respas[12], respas[13],
+                MessageBox.Show(maslang[12], maslang[13],
                                 MessageBoxButtons.OK,
                                 MessageBoxIcon.Error);
                 if (CurrTr.ComPort != null)
@@ -2724,7 +2724,7 @@ namespace FlashHex2
             if (succ == "1")
             {
                 //Отмечаем, что пошло
-                MessageBox.Show(respas[14], respas[15],
+                MessageBox.Show(maslang[14], maslang[15],
                                 MessageBoxButtons.OK,
                                 MessageBoxIcon.Exclamation);
 
@@ -2732,11 +2732,11 @@ namespace FlashHex2
             else
             {
                 //Отмечаем, что пошло с ошибкой
-                MessageBox.Show(respas[14], respas[15],
+                MessageBox.Show(maslang[14], maslang[15],
                                 MessageBoxButtons.OK,
                                 MessageBoxIcon.Exclamation);
             }
-            label_infopsn.Text = respas[16] + succ;
+            label_infopsn.Text = maslang[16] + succ;
 
             if (CurrTr.ComPort != null)
             {
@@ -2751,8 +2751,8 @@ namespace FlashHex2
         {
             if (LangConf.lang != "ru")
             {
-                Configuration gg = new Configuration();
-                gg.WriteConfParam(0, "ru");
+                Configuration config = new Configuration();
+                config.WriteConfParam(0, "ru");
                 LangConf = new Language();
                 ReloadLangMainForm();
             }
@@ -2762,8 +2762,8 @@ namespace FlashHex2
         {
             if (LangConf.lang != "en")
             {
-                Configuration gg = new Configuration();
-                gg.WriteConfParam(0, "en");
+                Configuration config = new Configuration();
+                config.WriteConfParam(0, "en");
                 LangConf = new Language();
                 ReloadLangMainForm();
             }
@@ -2773,8 +2773,8 @@ namespace FlashHex2
         {
             if (LangConf.lang != "es")
             {
-                Configuration gg = new Configuration();
-                gg.WriteConfParam(0, "es");
+                Configuration config = new Configuration();
+                config.WriteConfParam(0, "es");
                 LangConf = new Language();
                 ReloadLangMainForm();
             }
@@ -2881,12 +2881,12 @@ namespace FlashHex2
                 }
 
                 comport_number = -1;
-                string sfsf = (string)comboBox_comport.SelectedItem;
+                string selected_port = (string)comboBox_comport.SelectedItem;
                 try
                 {
-                    if (sfsf.Contains("COM"))
+                    if (selected_port.Contains("COM"))
                     {
-                        comport_number = Convert.ToInt32(sfsf.Replace("COM", ""));
+                        comport_number = Convert.ToInt32(selected_port.Replace("COM", ""));
                     }
                     else
                     {
@@ -2971,12 +2971,12 @@ namespace FlashHex2
                 }
                 
 
-                string[] maframe = infwrtr.Split('|');
-                string ostdode=maframe[0];
-                string zaprsn=maframe[1];
-                string pok=maframe[2];
+                string[] parts = infwrtr.Split('|');
+                string firmware_stock=parts[0];
+                string serial_stock=parts[1];
+                string firmware=parts[2];
 
-                this.Invoke(new Action(()=>this.label_InfoWR.Text =glob_langconf[36]+": "+pok+"\n"+glob_langconf[37]+": " + ostdode + "\n" + glob_langconf[38] + ": " + zaprsn+"\nSN: "+serial_control.ToString()));
+                this.Invoke(new Action(()=>this.label_InfoWR.Text =glob_langconf[36]+": "+firmware+"\n"+glob_langconf[37]+": " + firmware_stock + "\n" + glob_langconf[38] + ": " + serial_stock+"\nSN: "+serial_control.ToString()));
             }
             catch (Exception)
             {
