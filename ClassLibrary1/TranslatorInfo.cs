@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using System.IO;
 using System.IO.Ports;
 using System.Threading;
 using System.Collections;
